@@ -56,4 +56,42 @@ namespace SageLink
         public const int NewInvoice = 99999999;
         public const int FailedInvoice = 99999998;
     }
+
+    /// <summary>
+    /// Sage versions, in the order of fmTest's version combo.
+    /// </summary>
+    public enum SAGE_VERSION
+    {
+        VERSION_2009,
+        VERSION_2010,
+        VERSION_2011
+    }
+
+    /// <summary>
+    /// Result codes passed to Results.New_Error, and New_Warning for SageInvoiceTotalMismatch.
+    /// </summary>
+    public enum DBG_CODE
+    {
+        ItemSageCodeMissing = 1,
+        SageInvoiceTotalMismatch = 1,
+        StockItemNotFound = 2,
+        FailedToPostEODSales = 3,
+        FailedToPostCustomerInvoice = 3,
+        SageAccountNotFound = 4,
+        FailedToPostSalesItem = 5,
+        ErrorOccurred = 6,
+        CustomerSageCodeMissing = 7,
+        TMSConnectionFailed = 8
+    }
+}
+
+namespace icrCloudStar
+{
+    /// <summary>
+    /// TMS file numbers of invoice items.
+    /// </summary>
+    public enum DBG_FILE
+    {
+        DBG_FILE_PLU = 1
+    }
 }
