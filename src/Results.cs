@@ -122,6 +122,7 @@ namespace SageLink
             if (szString != "")
             {
                 m_Errors.Add(szString);
+                m_Config.m_bErrors = true;
                 AddToLog("ERROR: " + szString);
             }
         }
@@ -145,6 +146,7 @@ namespace SageLink
         public void New_Exception(string szMessage, string szException)
         {
             m_Exceptions.Add(szMessage + " " + szException);
+            m_Config.m_bErrors = true;
             AddToLog(szMessage + " " + szException);
         }
 
