@@ -1015,9 +1015,11 @@ namespace SageLink
                 this.m_oWS = (SageDataObject160.WorkSpace)this.m_oSDO.Workspaces.Add("TMS");                
                 string szPath = this.m_oSDO.SelectCompany(m_Config.m_szCompany);
                 if (szPath == "")
+                {
                     MessageBox.Show(this.m_oSDO.LastError.Text, "");
-                else
-                    this.m_oWS.Connect(szPath, m_Config.m_szSage_User, m_Config.m_szSage_Password, m_Config.m_szSage_Workspace);              
+                    return false;
+                }
+                this.m_oWS.Connect(szPath, m_Config.m_szSage_User, m_Config.m_szSage_Password, m_Config.m_szSage_Workspace);              
             }
             catch (Exception e)
             {
