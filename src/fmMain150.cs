@@ -951,9 +951,9 @@ namespace SageLink
                                     SDOHelper150.SDOHelper.Write(oInvoiceItem, "FULL_NET_AMOUNT", num8);
                                     SDOHelper150.SDOHelper.Write(oInvoiceItem, "TAX_CODE", index);
                                     SDOHelper150.SDOHelper.Write(oInvoiceItem, "TAX_RATE", num6);
-                                    // Running gross total in hundredths, truncated toward zero by
-                                    // the int cast. The example above adds 1800.
-                                    num5 += (int) (((num8 + num7) * 100.0));
+                                    // Running gross total in hundredths, rounded so that a line
+                                    // of 0.29 adds 29. The example above adds 1800.
+                                    num5 += (int) Math.Round((num8 + num7) * 100.0);
                                 }
                             }
                         }

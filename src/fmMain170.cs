@@ -693,7 +693,7 @@ namespace SageLink {
                         SDOHelper.Write(StockItem, "TAX_RATE", dTaxRate);
                         // Running gross total in hundredths, for the check against lAccAdj after
                         // posting. For example, net 12.50 plus tax 2.50 adds 1500.
-                        nTotalCents += (Int32)((dNetAmount + dTaxAmt) * 100);
+                        nTotalCents += (Int32)Math.Round((dNetAmount + dTaxAmt) * 100);
                     }
                 }
                 if (Post.Update()) {
