@@ -52,7 +52,8 @@ INSERT INTO customers VALUES (1, 'J Smith Builders', 'SMITH01'), (2, 'Walk-in ac
 
 -- Branch 1: a posted invoice with a 0.29 line and a non-PLU item; a customer without a Sage
 -- reference; an invoice whose lines are all skipped (missing PLU record, stock code Sage lacks);
--- an invoice whose TMS total differs. Branch 2: one invoice.
+-- an invoice whose TMS total differs, for a customer whose own tax code overrides the products'. Branch 2:
+-- one invoice.
 INSERT INTO invoices (id, branch, sale_id, customer, clerk, date, time, total) VALUES
     (1, 1, 5001, 1, 'Anne', '2026-12-10', '09:15', 229), (2, 1, 5002, 2, 'Anne', '2026-12-10', '10:40', 500),
     (3, 1, 5003, 1, 'Bob', '2026-12-10', '11:05', 1000), (4, 1, 5004, 3, 'Bob', '2026-12-10', '12:30', 1000),
@@ -61,5 +62,5 @@ INSERT INTO invoice_items VALUES
     (1, 1, 1, 0, 2, 170, 30), (1, 1, 2, 0, 1, 25, 4), (1, 3, 7, 0, 1, -50, 0),
     (2, 1, 1, 0, 5, 425, 75),
     (3, 1, 99, 0, 1, 500, 0), (3, 1, 3, 4, 1, 500, 0),
-    (4, 1, 2, 1, 3, 900, 0),
+    (4, 1, 2, 0, 3, 900, 0),
     (5, 1, 1, 0, 2, 300, 50);

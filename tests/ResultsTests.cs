@@ -1,0 +1,76 @@
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace SageLink.Tests
+{
+    /// <summary>
+    /// The results of a run: the summary text and its email.
+    /// </summary>
+    public class ResultsTests
+    {
+        /// <summary>
+        /// Takes one message on the listener as a plain SMTP server would, and returns what DATA carried.
+        /// </summary>
+        private static string ReceiveMail(TcpListener listener)
+        {
+            using (TcpClient client = listener.AcceptTcpClient())
+            using (NetworkStream stream = client.GetStream())
+            {
+                StreamReader reader = new StreamReader(stream);
+                StreamWriter writer = new StreamWriter(stream) { AutoFlush = true, NewLine = "\r\n" };
+                StringBuilder data = new StringBuilder();
+                bool bData = false;
+                string szLine;
+                writer.WriteLine("220 localhost");
+                while ((szLine = reader.ReadLine()) != null && !szLine.StartsWith("QUIT"))
+                {
+                    if (bData && szLine != ".")
+                        data.Append(szLine + "\r\n");
+                    else
+                        writer.WriteLine(szLine.StartsWith("DATA") ? "354 Send" : "250 OK");
+                    bData = szLine.StartsWith("DATA") || (bData && szLine != ".");
+                }
+                writer.WriteLine("221 Bye");
+                return data.ToString();
+            }
+        }
+
+        [Fact]
+        public async Task ResultsAreEmailedUnlessOnlyErrorsAreWantedAfterACleanRun()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int nPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+            using (TmsFolder tms = new TmsFolder("UPDATE settings SET value = '1' WHERE key = 'EMAILRESULTS'",
+                "UPDATE settings SET value = '127.0.0.1' WHERE key = 'SMTPSERVER'", "UPDATE settings SET value = '" + nPort + "' WHERE key = 'SMTPPORT'"))
+            {
+                Task<string> mail = Task.Run(() => ReceiveMail(listener));
+                dynamic form = TmsFolder.Form(2011);
+                form.PostSalesToSage();
+                TmsFolder.ResultsOf(form).DisplayResults();
+                form.Cleanup();
+
+                Assert.Same(mail, await Task.WhenAny(mail, Task.Delay(10000)));
+                string szMail = await mail;
+                Assert.Contains("Subject: EvdeVan, Sage posting result", szMail);
+                Assert.Contains("Sage posting results for Branch 2", szMail);
+                Assert.Contains("2 Invoices and 3 Payments posted.\r\nThere was 3 errors", szMail);
+                Assert.Contains("ERRORS:\r\n\r\nINVOICE 1, NO STOCKCODE - Newspapers", szMail);
+
+                // Every sequence is posted now, so the next run is clean and sends nothing.
+                tms.Sql("UPDATE settings SET value = '1' WHERE key = 'EMAILONLYERRORS'");
+                form = TmsFolder.Form(2011);
+                form.PostSalesToSage();
+                TmsFolder.ResultsOf(form).DisplayResults();
+                form.Cleanup();
+                Assert.False(listener.Pending());
+                Assert.DoesNotContain("FAILED TO SEND EMAIL", tms.Log);
+            }
+            listener.Stop();
+        }
+    }
+}
