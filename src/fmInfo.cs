@@ -58,6 +58,7 @@ namespace SageLink
         {
             this.MessageLabel.Text = szMessage;
             this.Refresh();
+            Application.DoEvents();
         }
 
         public void Progress_SetMax(int nMax)
