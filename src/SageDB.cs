@@ -135,12 +135,13 @@ namespace SageLink
         }
 
         /// <summary>
-        /// Takes the next row (Sage code, text, tax index, quantity, value, tax amount) into item.
+        /// Takes the next row (Sage code, text, tax index, quantity, value, tax amount) into item
+        /// and returns it; null after the last.
         /// </summary>
-        private static bool GetNextItem(Queue<object[]> rows, ref InvoiceItemStruct item)
+        private static object[] GetNextItem(Queue<object[]> rows, ref InvoiceItemStruct item)
         {
             if (rows == null || rows.Count == 0)
-                return false;
+                return null;
             object[] row = rows.Dequeue();
             item.szSageCode = Convert.ToString(row[0]);
             item.szItemText = Convert.ToString(row[1]);
@@ -148,17 +149,17 @@ namespace SageLink
             item.lQty = Convert.ToInt32(row[3]);
             item.lValue = Convert.ToInt32(row[4]);
             item.lTaxAmt = Convert.ToInt32(row[5]);
-            return true;
+            return row;
         }
 
         public bool SageGetNextEODDept(ref InvoiceItemStruct item)
         {
-            return GetNextItem(m_Depts, ref item);
+            return GetNextItem(m_Depts, ref item) != null;
         }
 
         public bool SageGetNextEODFixedTotal(ref InvoiceItemStruct item)
         {
-            return GetNextItem(m_FixedTotals, ref item);
+            return GetNextItem(m_FixedTotals, ref item) != null;
         }
 
         /// <summary>
@@ -198,8 +199,8 @@ namespace SageLink
         /// </summary>
         public int SageGetNextInvoiceItem(ref InvoiceItemStruct item)
         {
-            object[] row = (m_InvoiceItems == null || m_InvoiceItems.Count == 0) ? null : m_InvoiceItems.Peek();
-            if (!GetNextItem(m_InvoiceItems, ref item))
+            object[] row = GetNextItem(m_InvoiceItems, ref item);
+            if (row == null)
                 return Defines.Ret_EOF;
             item.nFile = Convert.ToInt32(row[6]);
             item.nRecord = Convert.ToInt32(row[7]);
