@@ -80,12 +80,12 @@ namespace SageLink
 
                     // The header prefix appears only for a positive ID, e.g. ID 0 and invoice 42
                     // give "INVOICE 42, NO STOCKCODE - ...".
-                    szString = String.Format("" + (nCustHeaderID > 0 ? "HEADER ID: " + nCustHeaderID + " " : "") + "INVOICE " + nSageInv + ", NO STOCKCODE - " + oValue1);
+                    szString = "" + (nCustHeaderID > 0 ? "HEADER ID: " + nCustHeaderID + " " : "") + "INVOICE " + nSageInv + ", NO STOCKCODE - " + oValue1;
                     break;
 
                 case ERR_UnknownStockCode:
 
-                    szString = String.Format("" + (nCustHeaderID > 0 ? "HEADER ID: " + nCustHeaderID + " " : "") + "INVOICE " + nSageInv + ", UNKNOWN STOCKCODE: '" + oValue1 + "'");
+                    szString = "" + (nCustHeaderID > 0 ? "HEADER ID: " + nCustHeaderID + " " : "") + "INVOICE " + nSageInv + ", UNKNOWN STOCKCODE: '" + oValue1 + "'";
                     break;
 
                 case ERR_FailedToCreateInv:
@@ -95,12 +95,12 @@ namespace SageLink
 
                 case ERR_UnkownAccountID:
 
-                    szString = String.Format("" + (nCustHeaderID > 0 ? "HEADER ID: " + nCustHeaderID + " " : "") + "UNKNOWN ACCOUNT ID: " + oValue1);
+                    szString = "" + (nCustHeaderID > 0 ? "HEADER ID: " + nCustHeaderID + " " : "") + "UNKNOWN ACCOUNT ID: " + oValue1;
                     break;
 
                 case ERR_FailedToCreatePayment:
 
-                    szString = String.Format("FAILED TO CREATE PAYMENT: " + oValue1 + " (" + oValue2 + ")");
+                    szString = "FAILED TO CREATE PAYMENT: " + oValue1 + " (" + oValue2 + ")";
                     break;
 
                 case ERR_InitialisationFailure:
@@ -110,7 +110,7 @@ namespace SageLink
 
                 case ERR_EmptyAccountID:
 
-                    szString = String.Format("EMPTY ACCOUNT REF, HEADER ID: " + nCustHeaderID + " CUSTOMER: " + oValue1);
+                    szString = "EMPTY ACCOUNT REF, HEADER ID: " + nCustHeaderID + " CUSTOMER: " + oValue1;
                     break;
 
                 case ERR_CriticalDBError:

@@ -31,7 +31,7 @@ namespace SageLink.Tests
         [Theory, InlineData(2009), InlineData(2010), InlineData(2011)]
         public void SalesPostAsOneInvoicePerSequenceOnce(int nVersion)
         {
-            using (TmsFolder tms = new TmsFolder("UPDATE settings SET value = '0' WHERE key = 'POSTFINANCIALS'"))
+            using (TmsFolder tms = new TmsFolder("UPDATE settings SET value = '0' WHERE key = 'POSTFINANCIALS'", "UPDATE departments SET name = 'Newspapers {local}' WHERE dept = 4"))
             {
                 dynamic form = Post(nVersion);
 
@@ -45,7 +45,7 @@ namespace SageLink.Tests
                     new[] { "TAX_CODE", "TAX_RATE", "NET_AMOUNT", "TAX_AMOUNT", "UNIT_PRICE", "QTY_ORDER", "DEPT_NUMBER" }.Select(f => lines[0][f]));
                 Assert.Equal("0", lines[1]["TAX_CODE"]);
                 Assert.Equal(new[] { "5", "5" }, new[] { "TAX_CODE", "TAX_RATE" }.Select(f => invoices[1].Last()[f]));
-                Assert.Contains("INVOICE 1, NO STOCKCODE - Newspapers", tms.Log);
+                Assert.Contains("INVOICE 1, NO STOCKCODE - Newspapers {local}", tms.Log);
                 Assert.Contains("INVOICE 1, UNKNOWN STOCKCODE: 'Gift cards'", tms.Log);
                 Assert.False(System.IO.File.Exists("company/TransactionPost.txt"));
 
