@@ -253,10 +253,9 @@ namespace SageLink
                 objMailMsg.From = MessageFrom;
 
                 char[] charset = { ';' };
-                // Recipients are separated by ';', e.g. "a@x;b@y" gives two. An empty entry, such
-                // as one left by a trailing ';', makes To.Add throw, so nothing is sent and only
-                // the failure is logged.
-                string[] emailTo = this.m_Config.m_szToEmail.Split(charset);
+                // Recipients are separated by ';', e.g. "a@x;b@y" gives two. Empty entries, such
+                // as one left by a trailing ';', are skipped.
+                string[] emailTo = this.m_Config.m_szToEmail.Split(charset, StringSplitOptions.RemoveEmptyEntries);
 
                 foreach (string addr in emailTo)
                 {
