@@ -272,7 +272,8 @@ namespace SageLink
 
                 SmtpClient smtpClient = new SmtpClient(this.m_Config.m_szSMTPServer, this.m_Config.m_nSMTPPort);
                 smtpClient.Credentials = new System.Net.NetworkCredential(this.m_Config.m_szSMTPUser, this.m_Config.m_szSMTPPassword);
-                smtpClient.EnableSsl = false;
+                // The user name and password go only over an encrypted connection.
+                smtpClient.EnableSsl = this.m_Config.m_szSMTPUser.Length > 0 || this.m_Config.m_szSMTPPassword.Length > 0;
                 smtpClient.Send(objMailMsg);
             }
             catch (Exception e)

@@ -13,7 +13,8 @@ namespace SageLink.Tests
     public class ResultsTests
     {
         /// <summary>
-        /// Takes one message on the listener as a plain SMTP server would, and returns what DATA carried.
+        /// Takes one message on the listener as a plain SMTP server would, one that offers AUTH PLAIN
+        /// but no encryption, and returns every line the client sent.
         /// </summary>
         private static string ReceiveMail(TcpListener listener)
         {
@@ -28,10 +29,10 @@ namespace SageLink.Tests
                 writer.WriteLine("220 localhost");
                 while ((szLine = reader.ReadLine()) != null && !szLine.StartsWith("QUIT"))
                 {
-                    if (bData && szLine != ".")
-                        data.Append(szLine + "\r\n");
-                    else
-                        writer.WriteLine(szLine.StartsWith("DATA") ? "354 Send" : "250 OK");
+                    data.Append(szLine + "\r\n");
+                    if (!bData || szLine == ".")
+                        writer.WriteLine(szLine.StartsWith("DATA") ? "354 Send" : szLine.StartsWith("EHLO") ? "250-localhost\r\n250 AUTH PLAIN"
+                            : szLine.StartsWith("STARTTLS") ? "454 TLS not available" : szLine.StartsWith("AUTH") ? "235 OK" : "250 OK");
                     bData = szLine.StartsWith("DATA") || (bData && szLine != ".");
                 }
                 writer.WriteLine("221 Bye");
@@ -69,6 +70,18 @@ namespace SageLink.Tests
                 form.Cleanup();
                 Assert.False(listener.Pending());
                 Assert.DoesNotContain("FAILED TO SEND EMAIL", tms.Log);
+
+                // With an SMTP user name and password the mail goes only over an encrypted
+                // connection, which this server lacks, so the password never crosses in clear.
+                tms.Sql("UPDATE settings SET value = 'shop' WHERE key = 'SMTPUSER'; UPDATE settings SET value = 'secret' WHERE key = 'SMTPPASSWORD';" +
+                    "UPDATE settings SET value = '0' WHERE key = 'EMAILONLYERRORS'");
+                mail = Task.Run(() => ReceiveMail(listener));
+                form = TmsFolder.Form(2011);
+                TmsFolder.ResultsOf(form).DisplayResults();
+                form.Cleanup();
+                Assert.Same(mail, await Task.WhenAny(mail, Task.Delay(10000)));
+                Assert.DoesNotContain("AUTH", await mail);
+                Assert.Contains("FAILED TO SEND EMAIL", tms.Log);
             }
             listener.Stop();
         }
