@@ -39,26 +39,26 @@ namespace SageLink
             this.m_SageDB = new SageDB();
             this.InitializeComponent();
             this.m_Config.m_bCalledByCommand = bFromCmdLine;
-            // Settings are loaded here only for a command-line run. Otherwise the posting methods
-            // call InitSettings the first time they are used.
-            if (this.m_Config.m_bCalledByCommand)
+            this.m_Results = new Results(this.m_Config);
+            try
             {
-                this.m_Results = new Results(this.m_Config);
-                try
-                {
-                    this.m_SageDB.Init();
-                    if (!this.InitSettings())
-                    {
-                        this.m_Results.New_Error(6, 0, 0, 0, 0);
-                        if (this.m_Config.m_bDisplayMessages)
-                        {
-                            MessageBox.Show("Init error", "");
-                        }
-                    }
-                }
-                catch (Exception exception)
+                this.m_SageDB.Init();
+                // Settings are loaded here only for a command-line run. Otherwise the posting
+                // methods call InitSettings the first time they are used.
+                if (this.m_Config.m_bCalledByCommand && !this.InitSettings())
                 {
                     this.m_Results.New_Error(6, 0, 0, 0, 0);
+                    if (this.m_Config.m_bDisplayMessages)
+                    {
+                        MessageBox.Show("Init error", "");
+                    }
+                }
+            }
+            catch (Exception exception)
+            {
+                this.m_Results.New_Error(6, 0, 0, 0, 0);
+                if (this.m_Config.m_bDisplayMessages)
+                {
                     MessageBox.Show(exception.Message, "");
                 }
             }
@@ -138,16 +138,12 @@ namespace SageLink
         }
 
         /// <summary>
-        /// Only a command-line run called SageDB.Init in the constructor, so only that run closes
-        /// it here.
+        /// Closes the database that the constructor opened and the Sage connection.
         /// </summary>
         public void Cleanup()
         {
-            if (this.m_Config.m_bCalledByCommand)
-            {
-                this.m_SageDB.Close();
-                this.Disconnect_Sage();
-            }
+            this.m_SageDB.Close();
+            this.Disconnect_Sage();
         }
 
         private void fmMain_FormClosed(object sender, FormClosedEventArgs e)

@@ -42,7 +42,7 @@ namespace SageLink
 
         #region Init
         /// <summary>
-        /// Results and settings are only created when started from the command line. In that mode a
+        /// Settings are only loaded here when started from the command line. In that mode a
         /// settings failure is recorded as an error, and a message is shown only when messages are
         /// enabled.
         /// </summary>
@@ -52,39 +52,31 @@ namespace SageLink
 
             InitializeComponent();
            
-            if (m_Config.m_bCalledByCommand)
-            {
-                m_Results = new Results(m_Config);
+            m_Results = new Results(m_Config);
 
-                try
+            try
+            {
+                m_SageDB.Init();
+                if (m_Config.m_bCalledByCommand && !InitSettings())
                 {
-                    m_SageDB.Init();
-                    if (!InitSettings())
-                    {
-                        m_Results.New_Error((int)DBG_CODE.ErrorOccurred, 0, 0, 0, 0);
-                        if (m_Config.m_bDisplayMessages)
-                            MessageBox.Show("Init error", "");
-                    }
-                }
-                catch (Exception e2)
-                {
-                    // An exception here always shows a message box, even when m_bDisplayMessages
-                    // is off.
                     m_Results.New_Error((int)DBG_CODE.ErrorOccurred, 0, 0, 0, 0);
-                    MessageBox.Show(e2.Message, "");
+                    if (m_Config.m_bDisplayMessages)
+                        MessageBox.Show("Init error", "");
                 }
+            }
+            catch (Exception e2)
+            {
+                m_Results.New_Error((int)DBG_CODE.ErrorOccurred, 0, 0, 0, 0);
+                if (m_Config.m_bDisplayMessages)
+                    MessageBox.Show(e2.Message, "");
             }
         }
 
         public void Cleanup()
         {
-            // Teardown mirrors the constructor and only runs in command-line mode, where the
-            // database was opened.
-            if (m_Config.m_bCalledByCommand)
-            {
-                m_SageDB.Close();
-                Disconnect_Sage();
-            }
+            // Teardown mirrors the constructor, which opened the database.
+            m_SageDB.Close();
+            Disconnect_Sage();
         }
         #endregion
 

@@ -29,27 +29,24 @@ namespace SageLink {
         private bool         m_bSageConnected = false;
 
         /// <summary>
-        /// Results and settings are created only for command-line runs, and Cleanup closes only in
-        /// that case too.
+        /// Settings are loaded here only for command-line runs; otherwise the posting methods load
+        /// them on first use.
         /// </summary>
         public fmMain170(bool bFromCmdLine) {
             InitializeComponent();
 
             m_Config.m_bCalledByCommand = bFromCmdLine;
-            if (m_Config.m_bCalledByCommand) {
-                m_Results = new Results(m_Config);
-                try {
-                    this.m_SageDB.Init();
-                    if (!this.InitSettings()) {
-                        m_Results.New_Error(6, 0, 0, 0, 0);
-                        if (m_Config.m_bDisplayMessages) { MessageBox.Show("Init error", ""); }
-                    }
-                }
-                catch (Exception ex) {
+            m_Results = new Results(m_Config);
+            try {
+                this.m_SageDB.Init();
+                if (m_Config.m_bCalledByCommand && !this.InitSettings()) {
                     m_Results.New_Error(6, 0, 0, 0, 0);
-                    // This message is shown even when m_bDisplayMessages is off.
-                    MessageBox.Show(ex.Message, "");
+                    if (m_Config.m_bDisplayMessages) { MessageBox.Show("Init error", ""); }
                 }
+            }
+            catch (Exception ex) {
+                m_Results.New_Error(6, 0, 0, 0, 0);
+                if (m_Config.m_bDisplayMessages) { MessageBox.Show(ex.Message, ""); }
             }
         }
 
@@ -57,10 +54,8 @@ namespace SageLink {
         /// The database is closed before Sage is disconnected.
         /// </summary>
         public void Cleanup() {
-            if (m_Config.m_bCalledByCommand) {
-                m_SageDB.Close();
-                this.Disconnect_Sage();
-            }
+            m_SageDB.Close();
+            this.Disconnect_Sage();
         }
 
         private void fmMain_FormClosed(object sender, FormClosedEventArgs e) {

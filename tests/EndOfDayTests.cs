@@ -58,6 +58,23 @@ namespace SageLink.Tests
             }
         }
 
+        // A form not started from the command line, as its Post and Post Account Sales buttons run
+        // it, loads the settings on first use.
+        [Theory, InlineData(2009), InlineData(2010), InlineData(2011)]
+        public void AFormNotStartedFromTheCommandLinePostsOnFirstUse(int nVersion)
+        {
+            using (TmsFolder tms = new TmsFolder())
+            {
+                dynamic form = TmsFolder.Form(nVersion, false);
+                form.PostSalesToSage();
+                form.Post_CustAccSales(2);
+                form.Cleanup();
+
+                Assert.Equal(new[] { "SEQ101", "SEQ102", "7001" }, tms.Postings("InvoicePost.txt").Select(p => p[0]["ORDER_NUMBER"]));
+                Assert.Equal(new object[] { 1L, 0L }, tms.Column("SELECT result FROM sequences ORDER BY seq"));
+            }
+        }
+
         [Theory, InlineData(2009), InlineData(2010), InlineData(2011)]
         public void DeptNumberAndTodayReplaceTheStockDepartmentAndPollingDate(int nVersion)
         {

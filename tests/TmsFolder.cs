@@ -31,9 +31,9 @@ namespace SageLink.Tests
                 Sql(szChange);
         }
 
-        public static dynamic Form(int nVersion)
+        public static dynamic Form(int nVersion, bool bFromCmdLine = true)
         {
-            dynamic form = nVersion == 2009 ? new fmMain150(true) : nVersion == 2010 ? (dynamic)new fmMain160(true) : new fmMain170(true);
+            dynamic form = nVersion == 2009 ? new fmMain150(bFromCmdLine) : nVersion == 2010 ? (dynamic)new fmMain160(bFromCmdLine) : new fmMain170(bFromCmdLine);
             Assert.False(form.m_Config.m_bDisplayMessages);
             return form;
         }
