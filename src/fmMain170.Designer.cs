@@ -86,7 +86,7 @@ namespace SageLink
             this.label2.Name = "label2";
             this.label2.Size = new System.Drawing.Size(34, 13);
             this.label2.TabIndex = 4;
-            this.label2.Text = "v16.0";
+            this.label2.Text = "v17.0";
             // 
             // fmMain160
             // 
