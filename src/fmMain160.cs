@@ -1008,7 +1008,9 @@ namespace SageLink
                 string szPath = this.m_oSDO.SelectCompany(m_Config.m_szCompany);
                 if (szPath == "")
                 {
-                    MessageBox.Show(this.m_oSDO.LastError.Text, "");
+                    m_Results.New_Exception("Connect to Sage failed with error:", this.m_oSDO.LastError.Text);
+                    if (m_Config.m_bDisplayMessages)
+                        MessageBox.Show(this.m_oSDO.LastError.Text, "");
                     return false;
                 }
                 this.m_oWS.Connect(szPath, m_Config.m_szSage_User, m_Config.m_szSage_Password, m_Config.m_szSage_Workspace);              

@@ -785,10 +785,13 @@ namespace SageLink {
                 // Each connect attempt creates a new engine and a workspace named "TMS".
                 m_oWS = (WorkSpace)((IWorkspaces)m_oSDO.Workspaces).Add("TMS");
                 var szDBPath = m_oSDO.SelectCompany(m_Config.m_szCompany);
-                // An empty path means SelectCompany failed. The Sage error is shown whatever
-                // m_bDisplayMessages says, and the connected flag stays false.
+                // An empty path means SelectCompany failed. The Sage error is recorded, shown when
+                // messages are on, and the connected flag stays false.
                 if (szDBPath == "") {
-                    MessageBox.Show(((ISDOError)m_oSDO.LastError).Text, "");
+                    m_Results.New_Exception("Connect to Sage failed with error:", ((ISDOError)m_oSDO.LastError).Text);
+                    if (m_Config.m_bDisplayMessages) {
+                        MessageBox.Show(((ISDOError)m_oSDO.LastError).Text, "");
+                    }
                     return false;
                 }
                 m_oWS.Connect(szDBPath, m_Config.m_szSage_User, m_Config.m_szSage_Password, m_Config.m_szSage_Workspace);

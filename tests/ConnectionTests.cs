@@ -18,13 +18,12 @@ namespace SageLink.Tests
             }
         }
 
-        // Sage 2010 and 2011 show Sage's error in a message box on this path, whatever the settings.
-        [Fact]
-        public void MissingCompanyFailsTheConnectionAndLeavesSequencesPending()
+        [Theory, InlineData(2009), InlineData(2010), InlineData(2011)]
+        public void MissingCompanyFailsTheConnectionAndLeavesSequencesPending(int nVersion)
         {
             using (TmsFolder tms = new TmsFolder("UPDATE settings SET value = 'nowhere' WHERE key = 'SAGECOPATH'"))
             {
-                dynamic form = TmsFolder.Form(2009);
+                dynamic form = TmsFolder.Form(nVersion);
                 Assert.False(form.TestConnection());
                 form.PostSalesToSage();
                 form.Cleanup();
