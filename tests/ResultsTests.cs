@@ -40,8 +40,10 @@ namespace SageLink.Tests
             }
         }
 
+        // The form puts a Windows Forms synchronization context on this thread, which nothing
+        // pumps here, so the test waits for the mail instead of awaiting it.
         [Fact]
-        public async Task ResultsAreEmailedUnlessOnlyErrorsAreWantedAfterACleanRun()
+        public void ResultsAreEmailedUnlessOnlyErrorsAreWantedAfterACleanRun()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -55,8 +57,8 @@ namespace SageLink.Tests
                 TmsFolder.ResultsOf(form).DisplayResults();
                 form.Cleanup();
 
-                Assert.Same(mail, await Task.WhenAny(mail, Task.Delay(10000)));
-                string szMail = await mail;
+                Assert.True(mail.Wait(10000));
+                string szMail = mail.Result;
                 Assert.Contains("Subject: EvdeVan, Sage posting result", szMail);
                 Assert.Contains("Sage posting results for Branch 2", szMail);
                 Assert.Contains("2 Invoices and 3 Payments posted.\r\nThere was 3 errors", szMail);
@@ -79,8 +81,8 @@ namespace SageLink.Tests
                 form = TmsFolder.Form(2011);
                 TmsFolder.ResultsOf(form).DisplayResults();
                 form.Cleanup();
-                Assert.Same(mail, await Task.WhenAny(mail, Task.Delay(10000)));
-                Assert.DoesNotContain("AUTH", await mail);
+                Assert.True(mail.Wait(10000));
+                Assert.DoesNotContain("AUTH", mail.Result);
                 Assert.Contains("FAILED TO SEND EMAIL", tms.Log);
             }
             listener.Stop();
