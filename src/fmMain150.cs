@@ -367,38 +367,38 @@ namespace SageLink
                 try
                 {
                     InvoiceItem oInvoiceItem;
-                    SalesRecord o = (SalesRecord) this.m_oWS.CreateObject("SalesRecord");
+                    SalesRecord salesRecord = (SalesRecord) this.m_oWS.CreateObject("SalesRecord");
                     InvoicePost post = (InvoicePost) this.m_oWS.CreateObject("InvoicePost");
-                    StockRecord rec2 = (StockRecord) this.m_oWS.CreateObject("StockRecord");
-                    ControlData data = (ControlData) this.m_oWS.CreateObject("ControlData");
-                    data.Read(1);
-                    SetupData data2 = (SetupData) this.m_oWS.CreateObject("SetupData");
-                    data2.Read(1);
+                    StockRecord stockRecord = (StockRecord) this.m_oWS.CreateObject("StockRecord");
+                    ControlData controlData = (ControlData) this.m_oWS.CreateObject("ControlData");
+                    controlData.Read(1);
+                    SetupData setupData = (SetupData) this.m_oWS.CreateObject("SetupData");
+                    setupData.Read(1);
                     post.Type = InvoiceType.sdoProductInvoice;
                     nInvoiceNumber = post.GetNextNumber();
                     SDOHelper150.SDOHelper.Write(post.Header, "INVOICE_NUMBER", nInvoiceNumber);
-                    SDOHelper150.SDOHelper.Write(o, "ACCOUNT_REF", this.m_Config.m_szSage_AccForSales);
+                    SDOHelper150.SDOHelper.Write(salesRecord, "ACCOUNT_REF", this.m_Config.m_szSage_AccForSales);
                     // The configured sales account must exist in Sage. Otherwise error 4 is
                     // recorded and none of this sequence's sales are posted.
-                    if (!o.Find(false))
+                    if (!salesRecord.Find(false))
                     {
                         this.m_Results.New_Error(4, 0, 0, this.m_Config.m_szSage_AccForSales, 0);
                         return;
                     }
-                    SDOHelper150.SDOHelper.Write(post.Header, "ACCOUNT_REF", SDOHelper150.SDOHelper.Read(o, "ACCOUNT_REF"));
-                    SDOHelper150.SDOHelper.Write(post.Header, "NAME", SDOHelper150.SDOHelper.Read(o, "NAME"));
-                    SDOHelper150.SDOHelper.Write(post.Header, "ADDRESS_1", SDOHelper150.SDOHelper.Read(o, "ADDRESS_1"));
-                    SDOHelper150.SDOHelper.Write(post.Header, "ADDRESS_2", SDOHelper150.SDOHelper.Read(o, "ADDRESS_2"));
-                    SDOHelper150.SDOHelper.Write(post.Header, "ADDRESS_3", SDOHelper150.SDOHelper.Read(o, "ADDRESS_3"));
-                    SDOHelper150.SDOHelper.Write(post.Header, "ADDRESS_4", SDOHelper150.SDOHelper.Read(o, "ADDRESS_4"));
-                    SDOHelper150.SDOHelper.Write(post.Header, "ADDRESS_5", SDOHelper150.SDOHelper.Read(o, "ADDRESS_5"));
-                    SDOHelper150.SDOHelper.Write(post.Header, "CUST_TEL_NUMBER", SDOHelper150.SDOHelper.Read(o, "TELEPHONE"));
-                    SDOHelper150.SDOHelper.Write(post.Header, "CONTACT_NAME", SDOHelper150.SDOHelper.Read(o, "CONTACT_NAME"));
+                    SDOHelper150.SDOHelper.Write(post.Header, "ACCOUNT_REF", SDOHelper150.SDOHelper.Read(salesRecord, "ACCOUNT_REF"));
+                    SDOHelper150.SDOHelper.Write(post.Header, "NAME", SDOHelper150.SDOHelper.Read(salesRecord, "NAME"));
+                    SDOHelper150.SDOHelper.Write(post.Header, "ADDRESS_1", SDOHelper150.SDOHelper.Read(salesRecord, "ADDRESS_1"));
+                    SDOHelper150.SDOHelper.Write(post.Header, "ADDRESS_2", SDOHelper150.SDOHelper.Read(salesRecord, "ADDRESS_2"));
+                    SDOHelper150.SDOHelper.Write(post.Header, "ADDRESS_3", SDOHelper150.SDOHelper.Read(salesRecord, "ADDRESS_3"));
+                    SDOHelper150.SDOHelper.Write(post.Header, "ADDRESS_4", SDOHelper150.SDOHelper.Read(salesRecord, "ADDRESS_4"));
+                    SDOHelper150.SDOHelper.Write(post.Header, "ADDRESS_5", SDOHelper150.SDOHelper.Read(salesRecord, "ADDRESS_5"));
+                    SDOHelper150.SDOHelper.Write(post.Header, "CUST_TEL_NUMBER", SDOHelper150.SDOHelper.Read(salesRecord, "TELEPHONE"));
+                    SDOHelper150.SDOHelper.Write(post.Header, "CONTACT_NAME", SDOHelper150.SDOHelper.Read(salesRecord, "CONTACT_NAME"));
                     // A customer flagged to override product tax applies its own default code to
                     // every line.
-                    int num4 = (short) SDOHelper150.SDOHelper.Read(o, "DEF_TAX_CODE");
-                    bool flag = ((sbyte) SDOHelper150.SDOHelper.Read(o, "OVERRIDE_PRODUCT_TAX")) == 1;
-                    SDOHelper150.SDOHelper.Write(post.Header, "GLOBAL_TAX_CODE", (short) num4);
+                    int defaultTaxCode = (short) SDOHelper150.SDOHelper.Read(salesRecord, "DEF_TAX_CODE");
+                    bool overrideProductTax = ((sbyte) SDOHelper150.SDOHelper.Read(salesRecord, "OVERRIDE_PRODUCT_TAX")) == 1;
+                    SDOHelper150.SDOHelper.Write(post.Header, "GLOBAL_TAX_CODE", (short) defaultTaxCode);
                     SDOHelper150.SDOHelper.Write(post.Header, "INVOICE_DATE", System.DateTime.Today);
                     // Today is written first. It is replaced by the polled date only when that
                     // option is on and the header has a date.
@@ -417,42 +417,42 @@ namespace SageLink
                     SDOHelper150.SDOHelper.Write(post.Header, "GLOBAL_DETAILS", "");
                     SDOHelper150.SDOHelper.Write(post.Header, "INVOICE_TYPE_CODE", (byte) 0);
                     SDOHelper150.SDOHelper.Write(post.Header, "PAYMENT_TYPE", (byte) 4);
-                    InvoiceItemStruct struct2 = new InvoiceItemStruct();
-                    bool flag3 = false;
+                    InvoiceItemStruct invoiceItemStruct = new InvoiceItemStruct();
+                    bool atLeastOneGoodItem = false;
                     if (this.m_Info != null)
                     {
                         this.m_Info.Progress_SetMax(PostHeader.nDeptRecs);
                         this.m_Info.Progress_SetPos(0);
                         this.m_Info.Progress_SetVisible();
                     }
-                    while (this.m_SageDB.SageGetNextEODDept(ref struct2))
+                    while (this.m_SageDB.SageGetNextEODDept(ref invoiceItemStruct))
                     {
                         if (this.m_Info != null)
                         {
                             this.m_Info.Progess_Step();
                         }
-                        string szSageCode = struct2.szSageCode;
+                        string szSageCode = invoiceItemStruct.szSageCode;
                         // Departments with no Sage code or no matching stock record are reported
                         // and left off the invoice. The loop goes on with the rest.
                         if (szSageCode == "")
                         {
-                            this.m_Results.New_Error(1, 0, nInvoiceNumber, struct2.szItemText, 0);
+                            this.m_Results.New_Error(1, 0, nInvoiceNumber, invoiceItemStruct.szItemText, 0);
                         }
                         else
                         {
-                            SDOHelper150.SDOHelper.Write(rec2, "STOCK_CODE", szSageCode);
-                            if (!rec2.Find(false))
+                            SDOHelper150.SDOHelper.Write(stockRecord, "STOCK_CODE", szSageCode);
+                            if (!stockRecord.Find(false))
                             {
-                                this.m_Results.New_Error(2, 0, nInvoiceNumber, struct2.szItemText, szSageCode);
+                                this.m_Results.New_Error(2, 0, nInvoiceNumber, invoiceItemStruct.szItemText, szSageCode);
                             }
                             else
                             {
                                 oInvoiceItem = (InvoiceItem) SDOHelper150.SDOHelper.Add(post.Items);
-                                SDOHelper150.SDOHelper.Write(oInvoiceItem, "STOCK_CODE", SDOHelper150.SDOHelper.Read(rec2, "STOCK_CODE"));
-                                SDOHelper150.SDOHelper.Write(oInvoiceItem, "DESCRIPTION", struct2.szItemText);
-                                SDOHelper150.SDOHelper.Write(oInvoiceItem, "NOMINAL_CODE", SDOHelper150.SDOHelper.Read(rec2, "NOMINAL_CODE"));
-                                SDOHelper150.SDOHelper.Write(oInvoiceItem, "DEPT_NUMBER", (short) SDOHelper150.SDOHelper.Read(rec2, "DEPT_NUMBER"));
-                                SDOHelper150.SDOHelper.Write(oInvoiceItem, "UNIT_OF_SALE", (string) SDOHelper150.SDOHelper.Read(rec2, "UNIT_OF_SALE"));
+                                SDOHelper150.SDOHelper.Write(oInvoiceItem, "STOCK_CODE", SDOHelper150.SDOHelper.Read(stockRecord, "STOCK_CODE"));
+                                SDOHelper150.SDOHelper.Write(oInvoiceItem, "DESCRIPTION", invoiceItemStruct.szItemText);
+                                SDOHelper150.SDOHelper.Write(oInvoiceItem, "NOMINAL_CODE", SDOHelper150.SDOHelper.Read(stockRecord, "NOMINAL_CODE"));
+                                SDOHelper150.SDOHelper.Write(oInvoiceItem, "DEPT_NUMBER", (short) SDOHelper150.SDOHelper.Read(stockRecord, "DEPT_NUMBER"));
+                                SDOHelper150.SDOHelper.Write(oInvoiceItem, "UNIT_OF_SALE", (string) SDOHelper150.SDOHelper.Read(stockRecord, "UNIT_OF_SALE"));
                                 // A non-zero configured department replaces the one taken from the
                                 // stock record.
                                 if (this.m_Config.m_nDeptNumber != 0)
@@ -462,49 +462,43 @@ namespace SageLink
                                 // Tax code choice: 9 by default, the account's DEF_TAX_CODE when
                                 // the customer overrides product tax, otherwise the configured
                                 // code for item tax index 0 to 10.
-                                int index = 9;
-                                if (flag)
+                                int nTaxCode = 9;
+                                if (overrideProductTax)
                                 {
-                                    index = num4;
+                                    nTaxCode = defaultTaxCode;
                                 }
-                                else if (struct2.nTax < 11)
+                                else if (invoiceItemStruct.nTax < 11)
                                 {
-                                    index = this.m_Config.SageTaxCodes[struct2.nTax];
+                                    nTaxCode = this.m_Config.SageTaxCodes[invoiceItemStruct.nTax];
                                 }
                                 // The field name is built from the code, so code 1 reads T1_RATE.
                                 // The code must therefore name a rate field that ControlData
                                 // holds.
-                                string str4 = "T" + index + "_RATE";
-                                double num6 = (double) SDOHelper150.SDOHelper.Read(data, str4);
-                                int num7 = 1;
-                                double num10 = struct2.lValue;
-                                double num3 = num10 / 100.0;
-                                double num5 = (num3 * num6) / 100.0;
-                                double num2 = num3 - num5;
+                                string taxRateField = "T" + nTaxCode + "_RATE";
+                                double taxRate = (double) SDOHelper150.SDOHelper.Read(controlData, taxRateField);
+                                int quantity = 1;
                                 // The item gets its figures from the stored hundredths, and the
                                 // rate is only written as TAX_RATE. For lValue 1250 and lTaxAmt
                                 // 250 the line is QTY_ORDER 1, NET_AMOUNT 12.50, TAX_AMOUNT 2.50
                                 // and UNIT_PRICE 15.00.
-                                double num9 = struct2.lTaxAmt;
-                                num5 = num9 / 100.0;
-                                double num8 = struct2.lValue;
-                                num2 = num8 / 100.0;
-                                num3 = num2 + num5;
-                                SDOHelper150.SDOHelper.Write(oInvoiceItem, "QTY_ORDER", num7);
-                                SDOHelper150.SDOHelper.Write(oInvoiceItem, "UNIT_PRICE", num3);
-                                SDOHelper150.SDOHelper.Write(oInvoiceItem, "NET_AMOUNT", num2);
-                                SDOHelper150.SDOHelper.Write(oInvoiceItem, "TAX_AMOUNT", num5);
+                                double taxAmount = invoiceItemStruct.lTaxAmt / 100.0;
+                                double netAmount = invoiceItemStruct.lValue / 100.0;
+                                double unitPrice = netAmount + taxAmount;
+                                SDOHelper150.SDOHelper.Write(oInvoiceItem, "QTY_ORDER", quantity);
+                                SDOHelper150.SDOHelper.Write(oInvoiceItem, "UNIT_PRICE", unitPrice);
+                                SDOHelper150.SDOHelper.Write(oInvoiceItem, "NET_AMOUNT", netAmount);
+                                SDOHelper150.SDOHelper.Write(oInvoiceItem, "TAX_AMOUNT", taxAmount);
                                 SDOHelper150.SDOHelper.Write(oInvoiceItem, "UNIT_OF_SALE", "");
-                                SDOHelper150.SDOHelper.Write(oInvoiceItem, "FULL_NET_AMOUNT", num2);
-                                SDOHelper150.SDOHelper.Write(oInvoiceItem, "TAX_CODE", index);
-                                SDOHelper150.SDOHelper.Write(oInvoiceItem, "TAX_RATE", num6);
-                                flag3 = true;
+                                SDOHelper150.SDOHelper.Write(oInvoiceItem, "FULL_NET_AMOUNT", netAmount);
+                                SDOHelper150.SDOHelper.Write(oInvoiceItem, "TAX_CODE", nTaxCode);
+                                SDOHelper150.SDOHelper.Write(oInvoiceItem, "TAX_RATE", taxRate);
+                                atLeastOneGoodItem = true;
                             }
                         }
                     }
                     // Nothing is saved unless at least one line resolved to a stock record. A
                     // sequence whose departments all fail leaves no invoice.
-                    if (flag3)
+                    if (atLeastOneGoodItem)
                     {
                         if (post.Update())
                         {
@@ -517,9 +511,9 @@ namespace SageLink
                         }
                     }
                 }
-                catch (Exception exception1)
+                catch (Exception exception)
                 {
-                    this.m_Results.New_Exception("POST EOD SALES [AS INV] FAILED WITH ERROR:", exception1.Message);
+                    this.m_Results.New_Exception("POST EOD SALES [AS INV] FAILED WITH ERROR:", exception.Message);
                 }
                 if (this.m_Info != null)
                 {
@@ -538,10 +532,10 @@ namespace SageLink
             {
                 try
                 {
-                    InvoiceItemStruct struct1 = new InvoiceItemStruct();
-                    while (this.m_SageDB.SageGetNextEODFixedTotal(ref struct1))
+                    InvoiceItemStruct invoiceItemStruct = new InvoiceItemStruct();
+                    while (this.m_SageDB.SageGetNextEODFixedTotal(ref invoiceItemStruct))
                     {
-                        if (struct1.lValue != 0)
+                        if (invoiceItemStruct.lValue != 0)
                         {
                             TransactionPost post = (TransactionPost) this.m_oWS.CreateObject("TransactionPost");
                             SDOHelper150.SDOHelper.Write(post.Header, "DATE", System.DateTime.Today);
@@ -550,37 +544,37 @@ namespace SageLink
                                 SDOHelper150.SDOHelper.Write(post.Header, "DATE", PostHeader.szDate);
                             }
                             SDOHelper150.SDOHelper.Write(post.Header, "POSTED_DATE", System.DateTime.Today);
-                            SDOHelper150.SDOHelper.Write(post.Header, "DETAILS", struct1.szItemText);
+                            SDOHelper150.SDOHelper.Write(post.Header, "DETAILS", invoiceItemStruct.szItemText);
                             SDOHelper150.SDOHelper.Write(post.Header, "INV_REF", "SEQ" + nSequenceNumber);
-                            SDOHelper150.SDOHelper.Write(post.Header, "BANK_CODE", struct1.szSageCode);
+                            SDOHelper150.SDOHelper.Write(post.Header, "BANK_CODE", invoiceItemStruct.szSageCode);
                             // With a sales account set, every total posts as type 4 against that
-                            // account. Otherwise the sign picks the type: 0x10 for negative
+                            // account. Otherwise the sign picks the type: 16 for negative
                             // values, 15 for positive ones.
                             if (this.m_Config.m_szSage_AccForSales != "")
                             {
                                 SDOHelper150.SDOHelper.Write(post.Header, "ACCOUNT_REF", this.m_Config.m_szSage_AccForSales);
                                 SDOHelper150.SDOHelper.Write(post.Header, "TYPE", (byte) 4);
                             }
-                            else if (struct1.lValue < 0)
+                            else if (invoiceItemStruct.lValue < 0)
                             {
-                                SDOHelper150.SDOHelper.Write(post.Header, "TYPE", (byte) 0x10);
+                                SDOHelper150.SDOHelper.Write(post.Header, "TYPE", (byte) 16);
                             }
                             else
                             {
                                 SDOHelper150.SDOHelper.Write(post.Header, "TYPE", (byte) 15);
                             }
-                            SplitData data = (SplitData) SDOHelper150.SDOHelper.Add(post.Items);
+                            SplitData split = (SplitData) SDOHelper150.SDOHelper.Add(post.Items);
                             // The amount is always written positive, with the sign carried by the
                             // type; lValue -4550 gives 45.50.
-                            double num2 = (Convert.ToDouble(Math.Abs(struct1.lValue))) / 100.0;
-                            SDOHelper150.SDOHelper.Write(data, "TYPE", SDOHelper150.SDOHelper.Read(post.Header, "TYPE"));
-                            SDOHelper150.SDOHelper.Write(data, "NOMINAL_CODE", struct1.szSageCode);
+                            double netAmount = Math.Abs(invoiceItemStruct.lValue) / 100.0;
+                            SDOHelper150.SDOHelper.Write(split, "TYPE", SDOHelper150.SDOHelper.Read(post.Header, "TYPE"));
+                            SDOHelper150.SDOHelper.Write(split, "NOMINAL_CODE", invoiceItemStruct.szSageCode);
                             // Financial totals post with tax code 9 and no tax amount.
-                            SDOHelper150.SDOHelper.Write(data, "TAX_CODE", (short) 9);
-                            SDOHelper150.SDOHelper.Write(data, "NET_AMOUNT", num2);
-                            SDOHelper150.SDOHelper.Write(data, "TAX_AMOUNT", 0.0);
-                            SDOHelper150.SDOHelper.Write(data, "DATE", (System.DateTime) SDOHelper150.SDOHelper.Read(post.Header, "DATE"));
-                            SDOHelper150.SDOHelper.Write(data, "DETAILS", (string) SDOHelper150.SDOHelper.Read(post.Header, "DETAILS"));
+                            SDOHelper150.SDOHelper.Write(split, "TAX_CODE", (short) 9);
+                            SDOHelper150.SDOHelper.Write(split, "NET_AMOUNT", netAmount);
+                            SDOHelper150.SDOHelper.Write(split, "TAX_AMOUNT", 0.0);
+                            SDOHelper150.SDOHelper.Write(split, "DATE", (System.DateTime) SDOHelper150.SDOHelper.Read(post.Header, "DATE"));
+                            SDOHelper150.SDOHelper.Write(split, "DETAILS", (string) SDOHelper150.SDOHelper.Read(post.Header, "DETAILS"));
                             // A failed update records error 5 and the loop moves on. An exception
                             // ends the remaining totals for this sequence.
                             if (post.Update())
@@ -589,14 +583,14 @@ namespace SageLink
                             }
                             else
                             {
-                                this.m_Results.New_Error(5, 0, 0, struct1.szItemText, struct1.szSageCode);
+                                this.m_Results.New_Error(5, 0, 0, invoiceItemStruct.szItemText, invoiceItemStruct.szSageCode);
                             }
                         }
                     }
                 }
-                catch (Exception exception1)
+                catch (Exception exception)
                 {
-                    this.m_Results.New_Exception("POST FINANCIALS FAILED WITH ERROR:", exception1.Message);
+                    this.m_Results.New_Exception("POST FINANCIALS FAILED WITH ERROR:", exception.Message);
                 }
             }
         }
@@ -626,7 +620,7 @@ namespace SageLink
                         {
                             // Lines with no nominal code are reported and left out of both the
                             // journals and the tax total.
-                            this.m_Results.New_Error(1, 0, 0, invoiceItemStruct.szItemText, (object)0);
+                            this.m_Results.New_Error(1, 0, 0, invoiceItemStruct.szItemText, 0);
                             continue;
                         }
 
@@ -642,46 +636,46 @@ namespace SageLink
                         taxRate = (double)SDOHelper150.SDOHelper.Read(controlData, taxRateField);
 
                         // Values are in hundredths, so lValue -1999 gives -19.99 and is posted as
-                        // 19.99 with type 0x0f.
+                        // 19.99 with type 15.
                         var value = invoiceItemStruct.lValue / 100d;
-                        var tax = Convert.ToDouble(invoiceItemStruct.lTaxAmt) / 100d;
+                        var tax = invoiceItemStruct.lTaxAmt / 100d;
                         totalTaxAmount += tax;
 
-                        TransactionPost salesTransporation = (TransactionPost) this.m_oWS.CreateObject("TransactionPost");
+                        TransactionPost salesTransaction = (TransactionPost) this.m_oWS.CreateObject("TransactionPost");
                         
-                        // Negative values post as type 0x0f and positive ones as 0x10. The amount
+                        // Negative values post as type 15 and positive ones as 16. The amount
                         // is written positive after this.
                         if (value < 0)
                         {
-                            SDOHelper150.SDOHelper.Write(salesTransporation.Header, "TYPE", (byte) 0x0f);
+                            SDOHelper150.SDOHelper.Write(salesTransaction.Header, "TYPE", (byte) 15);
                         }
                         else
                         {
-                            SDOHelper150.SDOHelper.Write(salesTransporation.Header, "TYPE", (byte) 0x10);
+                            SDOHelper150.SDOHelper.Write(salesTransaction.Header, "TYPE", (byte) 16);
                         }
                         value = Math.Abs(value);
 
-                        SDOHelper150.SDOHelper.Write(salesTransporation.Header, "DATE", System.DateTime.Today);
+                        SDOHelper150.SDOHelper.Write(salesTransaction.Header, "DATE", System.DateTime.Today);
                         if (this.m_Config.m_bUsePollingDate && PostHeader.szDate.Length != 0)
                         {
-                            SDOHelper150.SDOHelper.Write(salesTransporation.Header, "DATE", PostHeader.szDate);
+                            SDOHelper150.SDOHelper.Write(salesTransaction.Header, "DATE", PostHeader.szDate);
                         }
-                        SDOHelper150.SDOHelper.Write(salesTransporation.Header, "POSTED_DATE", System.DateTime.Today);
-                        SDOHelper150.SDOHelper.Write(salesTransporation.Header, "DETAILS", this.m_Config.m_szDetails_Sales);
-                        SDOHelper150.SDOHelper.Write(salesTransporation.Header, "INV_REF", "SEQ" + nSequenceNumber);
-                        SplitData NewLine = (SplitData) SDOHelper150.SDOHelper.Add(salesTransporation.Items);
-                        SDOHelper150.SDOHelper.Write(NewLine, "TYPE", SDOHelper150.SDOHelper.Read(salesTransporation.Header, "TYPE"));
+                        SDOHelper150.SDOHelper.Write(salesTransaction.Header, "POSTED_DATE", System.DateTime.Today);
+                        SDOHelper150.SDOHelper.Write(salesTransaction.Header, "DETAILS", this.m_Config.m_szDetails_Sales);
+                        SDOHelper150.SDOHelper.Write(salesTransaction.Header, "INV_REF", "SEQ" + nSequenceNumber);
+                        SplitData NewLine = (SplitData) SDOHelper150.SDOHelper.Add(salesTransaction.Items);
+                        SDOHelper150.SDOHelper.Write(NewLine, "TYPE", SDOHelper150.SDOHelper.Read(salesTransaction.Header, "TYPE"));
                         SDOHelper150.SDOHelper.Write(NewLine, "NOMINAL_CODE", invoiceItemStruct.szSageCode);
                         SDOHelper150.SDOHelper.Write(NewLine, "TAX_CODE", Convert.ToInt16(nTaxCode));
-                        SDOHelper150.SDOHelper.Write(NewLine, "NET_AMOUNT", Convert.ToDouble(value));
+                        SDOHelper150.SDOHelper.Write(NewLine, "NET_AMOUNT", value);
                         // Line tax stays zero because the tax for all lines is posted once after
                         // the loop.
-                        SDOHelper150.SDOHelper.Write(NewLine, "TAX_AMOUNT", Convert.ToDouble(0));
-                        SDOHelper150.SDOHelper.Write(NewLine, "DATE", Convert.ToDateTime(SDOHelper150.SDOHelper.Read(salesTransporation.Header, "DATE")));
-                        SDOHelper150.SDOHelper.Write(NewLine, "DEPT_NUMBER", Convert.ToInt16(this.m_Config.m_nDeptNumber));
+                        SDOHelper150.SDOHelper.Write(NewLine, "TAX_AMOUNT", 0.0);
+                        SDOHelper150.SDOHelper.Write(NewLine, "DATE", Convert.ToDateTime(SDOHelper150.SDOHelper.Read(salesTransaction.Header, "DATE")));
+                        SDOHelper150.SDOHelper.Write(NewLine, "DEPT_NUMBER", this.m_Config.m_nDeptNumber);
                         SDOHelper150.SDOHelper.Write(NewLine, "DETAILS", invoiceItemStruct.szItemText);
                         
-                        if (!salesTransporation.Update())
+                        if (!salesTransaction.Update())
                         {
                             this.m_Results.New_Error(3, 0, 0, 0, 0);
                         }
@@ -690,18 +684,18 @@ namespace SageLink
                     if (atLeastOneGoodItem)
                     {
                         // Net tax across all lines is posted once to nominal 2200 with tax code 1.
-                        // Line taxes of 2.50 and -0.50 give 2.00 with type 0x10. A zero total
+                        // Line taxes of 2.50 and -0.50 give 2.00 with type 16. A zero total
                         // posts nothing.
                         if (totalTaxAmount != 0.0)
                         {
                             TransactionPost taxAdjustment = (TransactionPost) this.m_oWS.CreateObject("TransactionPost");
                             if (totalTaxAmount < 0.0)
                             {
-                                SDOHelper150.SDOHelper.Write(taxAdjustment.Header, "TYPE", (byte) 0x0f);
+                                SDOHelper150.SDOHelper.Write(taxAdjustment.Header, "TYPE", (byte) 15);
                             }
                             else
                             {
-                                SDOHelper150.SDOHelper.Write(taxAdjustment.Header, "TYPE", (byte) 0x10);
+                                SDOHelper150.SDOHelper.Write(taxAdjustment.Header, "TYPE", (byte) 16);
                             }
                             totalTaxAmount = Math.Abs(totalTaxAmount);
 
@@ -713,14 +707,14 @@ namespace SageLink
                             SDOHelper150.SDOHelper.Write(taxAdjustment.Header, "POSTED_DATE", System.DateTime.Today);
                             SDOHelper150.SDOHelper.Write(taxAdjustment.Header, "DETAILS", this.m_Config.m_szDetails_Sales);
                             SDOHelper150.SDOHelper.Write(taxAdjustment.Header, "INV_REF", "SEQ" + nSequenceNumber);
-                            SplitData data8 = (SplitData) SDOHelper150.SDOHelper.Add(taxAdjustment.Items);
-                            SDOHelper150.SDOHelper.Write(data8, "TYPE", SDOHelper150.SDOHelper.Read(taxAdjustment.Header, "TYPE"));
-                            SDOHelper150.SDOHelper.Write(data8, "NOMINAL_CODE", "2200");
-                            SDOHelper150.SDOHelper.Write(data8, "TAX_CODE", (short) 1);
-                            SDOHelper150.SDOHelper.Write(data8, "NET_AMOUNT", totalTaxAmount);
-                            SDOHelper150.SDOHelper.Write(data8, "TAX_AMOUNT", 0.0);
-                            SDOHelper150.SDOHelper.Write(data8, "DATE", (DateTime) SDOHelper150.SDOHelper.Read(taxAdjustment.Header, "DATE"));
-                            SDOHelper150.SDOHelper.Write(data8, "DETAILS", "Tax");
+                            SplitData split = (SplitData) SDOHelper150.SDOHelper.Add(taxAdjustment.Items);
+                            SDOHelper150.SDOHelper.Write(split, "TYPE", SDOHelper150.SDOHelper.Read(taxAdjustment.Header, "TYPE"));
+                            SDOHelper150.SDOHelper.Write(split, "NOMINAL_CODE", "2200");
+                            SDOHelper150.SDOHelper.Write(split, "TAX_CODE", (short) 1);
+                            SDOHelper150.SDOHelper.Write(split, "NET_AMOUNT", totalTaxAmount);
+                            SDOHelper150.SDOHelper.Write(split, "TAX_AMOUNT", 0.0);
+                            SDOHelper150.SDOHelper.Write(split, "DATE", (DateTime) SDOHelper150.SDOHelper.Read(taxAdjustment.Header, "DATE"));
+                            SDOHelper150.SDOHelper.Write(split, "DETAILS", "Tax");
                             if (!taxAdjustment.Update())
                             {
                                 this.m_Results.New_Error(3, 0, 0, 0, 0);
@@ -730,9 +724,9 @@ namespace SageLink
                         this.m_Results.New_Invoice(0);
                     }
                 }
-                catch (Exception exception1)
+                catch (Exception exception)
                 {
-                    this.m_Results.New_Exception("POST EOD SALES [AS JA] FAILED WITH ERROR:", exception1.Message);
+                    this.m_Results.New_Exception("POST EOD SALES [AS JA] FAILED WITH ERROR:", exception.Message);
                 }
             }
         }
@@ -758,12 +752,12 @@ namespace SageLink
             }
             // -1 means the pending count could not be read, and 0 means there is nothing to do.
             // Only a positive count starts the loop.
-            int num = this.m_SageDB.NumberOfPendingInvoices(nBranchID);
-            if (num == -1)
+            int nInvoices = this.m_SageDB.NumberOfPendingInvoices(nBranchID);
+            if (nInvoices == -1)
             {
                 this.m_Results.New_Error(8, 0, 0, 0, 0);
             }
-            else if (num == 0)
+            else if (nInvoices == 0)
             {
                 if (this.m_Info != null)
                 {
@@ -771,13 +765,13 @@ namespace SageLink
                 }
                 Results.AddToLog("NO CUSTOMER ACCOUNT INVS TO PROCESS");
                 // A 2000 ms pause leaves the message on screen before the caller carries on.
-                Thread.Sleep(0x7d0);
+                Thread.Sleep(2000);
             }
             else
             {
                 if (this.m_Info != null)
                 {
-                    this.m_Info.Progress_SetMax(num);
+                    this.m_Info.Progress_SetMax(nInvoices);
                     this.m_Info.Progress_SetPos(0);
                     this.m_Info.Progress_SetVisible();
                     this.m_Info.SetMessageText("Processing Invoices");
@@ -830,37 +824,37 @@ namespace SageLink
             int invoiceNumber = 0;
             try
             {
-                InvoiceItem   oInvoiceItem;
-                StockRecord   rec2       = (StockRecord)   this.m_oWS.CreateObject("StockRecord");
-                SalesRecord   o          = (SalesRecord)   this.m_oWS.CreateObject("SalesRecord");
-                InvoicePost   post       = (InvoicePost)   this.m_oWS.CreateObject("InvoicePost");
-                ControlData   data       = (ControlData)   this.m_oWS.CreateObject("ControlData");
-                data.Read(1);
-                SetupData data2 = (SetupData) this.m_oWS.CreateObject("SetupData");
-                data2.Read(1);
+                InvoiceItem oInvoiceItem;
+                StockRecord stockRecord = (StockRecord) this.m_oWS.CreateObject("StockRecord");
+                SalesRecord salesRecord = (SalesRecord) this.m_oWS.CreateObject("SalesRecord");
+                InvoicePost post = (InvoicePost) this.m_oWS.CreateObject("InvoicePost");
+                ControlData controlData = (ControlData) this.m_oWS.CreateObject("ControlData");
+                controlData.Read(1);
+                SetupData setupData = (SetupData) this.m_oWS.CreateObject("SetupData");
+                setupData.Read(1);
                 post.Type = InvoiceType.sdoProductInvoice;
                 // The number is taken before the account is looked up. If the account is missing,
                 // the method returns 0 and no invoice is written.
                 invoiceNumber = post.GetNextNumber();
                 SDOHelper150.SDOHelper.Write(post.Header, "INVOICE_NUMBER", invoiceNumber);
-                SDOHelper150.SDOHelper.Write(o, "ACCOUNT_REF", Invoice.szSageRef);
-                if (!o.Find(false))
+                SDOHelper150.SDOHelper.Write(salesRecord, "ACCOUNT_REF", Invoice.szSageRef);
+                if (!salesRecord.Find(false))
                 {
-                    this.m_Results.New_Error(4, Invoice.lCustHeaderID, 0, Invoice.szSageRef, (object) 0);
+                    this.m_Results.New_Error(4, Invoice.lCustHeaderID, 0, Invoice.szSageRef, 0);
                     return 0;
                 }
-                SDOHelper150.SDOHelper.Write(post.Header, "ACCOUNT_REF", SDOHelper150.SDOHelper.Read(o, "ACCOUNT_REF"));
-                SDOHelper150.SDOHelper.Write(post.Header, "NAME", SDOHelper150.SDOHelper.Read(o, "NAME"));
-                SDOHelper150.SDOHelper.Write(post.Header, "ADDRESS_1", SDOHelper150.SDOHelper.Read(o, "ADDRESS_1"));
-                SDOHelper150.SDOHelper.Write(post.Header, "ADDRESS_2", SDOHelper150.SDOHelper.Read(o, "ADDRESS_2"));
-                SDOHelper150.SDOHelper.Write(post.Header, "ADDRESS_3", SDOHelper150.SDOHelper.Read(o, "ADDRESS_3"));
-                SDOHelper150.SDOHelper.Write(post.Header, "ADDRESS_4", SDOHelper150.SDOHelper.Read(o, "ADDRESS_4"));
-                SDOHelper150.SDOHelper.Write(post.Header, "ADDRESS_5", SDOHelper150.SDOHelper.Read(o, "ADDRESS_5"));
-                SDOHelper150.SDOHelper.Write(post.Header, "CUST_TEL_NUMBER", SDOHelper150.SDOHelper.Read(o, "TELEPHONE"));
-                SDOHelper150.SDOHelper.Write(post.Header, "CONTACT_NAME", SDOHelper150.SDOHelper.Read(o, "CONTACT_NAME"));
-                int num4 = (short) SDOHelper150.SDOHelper.Read(o, "DEF_TAX_CODE");
-                bool flag = ((sbyte) SDOHelper150.SDOHelper.Read(o, "OVERRIDE_PRODUCT_TAX")) == 1;
-                SDOHelper150.SDOHelper.Write(post.Header, "GLOBAL_TAX_CODE", (short) num4);
+                SDOHelper150.SDOHelper.Write(post.Header, "ACCOUNT_REF", SDOHelper150.SDOHelper.Read(salesRecord, "ACCOUNT_REF"));
+                SDOHelper150.SDOHelper.Write(post.Header, "NAME", SDOHelper150.SDOHelper.Read(salesRecord, "NAME"));
+                SDOHelper150.SDOHelper.Write(post.Header, "ADDRESS_1", SDOHelper150.SDOHelper.Read(salesRecord, "ADDRESS_1"));
+                SDOHelper150.SDOHelper.Write(post.Header, "ADDRESS_2", SDOHelper150.SDOHelper.Read(salesRecord, "ADDRESS_2"));
+                SDOHelper150.SDOHelper.Write(post.Header, "ADDRESS_3", SDOHelper150.SDOHelper.Read(salesRecord, "ADDRESS_3"));
+                SDOHelper150.SDOHelper.Write(post.Header, "ADDRESS_4", SDOHelper150.SDOHelper.Read(salesRecord, "ADDRESS_4"));
+                SDOHelper150.SDOHelper.Write(post.Header, "ADDRESS_5", SDOHelper150.SDOHelper.Read(salesRecord, "ADDRESS_5"));
+                SDOHelper150.SDOHelper.Write(post.Header, "CUST_TEL_NUMBER", SDOHelper150.SDOHelper.Read(salesRecord, "TELEPHONE"));
+                SDOHelper150.SDOHelper.Write(post.Header, "CONTACT_NAME", SDOHelper150.SDOHelper.Read(salesRecord, "CONTACT_NAME"));
+                int defaultTaxCode = (short) SDOHelper150.SDOHelper.Read(salesRecord, "DEF_TAX_CODE");
+                bool overrideProductTax = ((sbyte) SDOHelper150.SDOHelper.Read(salesRecord, "OVERRIDE_PRODUCT_TAX")) == 1;
+                SDOHelper150.SDOHelper.Write(post.Header, "GLOBAL_TAX_CODE", (short) defaultTaxCode);
                 // Uses the invoice's own date every time, unlike the end-of-day postings, which
                 // default to today.
                 SDOHelper150.SDOHelper.Write(post.Header, "INVOICE_DATE", Invoice.szDate);
@@ -874,38 +868,38 @@ namespace SageLink
                 SDOHelper150.SDOHelper.Write(post.Header, "GLOBAL_DETAILS", "");
                 SDOHelper150.SDOHelper.Write(post.Header, "INVOICE_TYPE_CODE", (byte) 0);
                 SDOHelper150.SDOHelper.Write(post.Header, "PAYMENT_TYPE", (byte) 4);
-                InvoiceItemStruct struct2 = new InvoiceItemStruct();
-                int num5 = 0;
+                InvoiceItemStruct invoiceItemStruct = new InvoiceItemStruct();
+                int totalHundredths = 0;
                 int nItemResult;
                 // -2 ends the item list and -1 skips one entry. Only items with nFile 1 become
                 // invoice lines.
-                while ((nItemResult = this.m_SageDB.SageGetNextInvoiceItem(ref struct2)) != -2)
+                while ((nItemResult = this.m_SageDB.SageGetNextInvoiceItem(ref invoiceItemStruct)) != -2)
                 {
                     if (nItemResult != -1)
                     {
                         string szSageCode;
-                        if (struct2.nFile == 1)
+                        if (invoiceItemStruct.nFile == 1)
                         {
-                            szSageCode = struct2.szSageCode;
+                            szSageCode = invoiceItemStruct.szSageCode;
                             if (szSageCode == "")
                             {
-                                this.m_Results.New_Error(1, Invoice.lCustHeaderID, invoiceNumber, struct2.nRecord, 0);
+                                this.m_Results.New_Error(1, Invoice.lCustHeaderID, invoiceNumber, invoiceItemStruct.nRecord, 0);
                             }
                             else
                             {
-                                SDOHelper150.SDOHelper.Write(rec2, "STOCK_CODE", szSageCode);
-                                if (!rec2.Find(false))
+                                SDOHelper150.SDOHelper.Write(stockRecord, "STOCK_CODE", szSageCode);
+                                if (!stockRecord.Find(false))
                                 {
                                     this.m_Results.New_Error(2, Invoice.lCustHeaderID, invoiceNumber, szSageCode, 0);
                                 }
                                 else
                                 {
                                     oInvoiceItem = (InvoiceItem) SDOHelper150.SDOHelper.Add(post.Items);
-                                    SDOHelper150.SDOHelper.Write(oInvoiceItem, "STOCK_CODE", SDOHelper150.SDOHelper.Read(rec2, "STOCK_CODE"));
-                                    SDOHelper150.SDOHelper.Write(oInvoiceItem, "DESCRIPTION", struct2.szItemText);
-                                    SDOHelper150.SDOHelper.Write(oInvoiceItem, "NOMINAL_CODE", SDOHelper150.SDOHelper.Read(rec2, "NOMINAL_CODE"));
-                                    SDOHelper150.SDOHelper.Write(oInvoiceItem, "DEPT_NUMBER", (short) SDOHelper150.SDOHelper.Read(rec2, "DEPT_NUMBER"));
-                                    SDOHelper150.SDOHelper.Write(oInvoiceItem, "UNIT_OF_SALE", (string) SDOHelper150.SDOHelper.Read(rec2, "UNIT_OF_SALE"));
+                                    SDOHelper150.SDOHelper.Write(oInvoiceItem, "STOCK_CODE", SDOHelper150.SDOHelper.Read(stockRecord, "STOCK_CODE"));
+                                    SDOHelper150.SDOHelper.Write(oInvoiceItem, "DESCRIPTION", invoiceItemStruct.szItemText);
+                                    SDOHelper150.SDOHelper.Write(oInvoiceItem, "NOMINAL_CODE", SDOHelper150.SDOHelper.Read(stockRecord, "NOMINAL_CODE"));
+                                    SDOHelper150.SDOHelper.Write(oInvoiceItem, "DEPT_NUMBER", (short) SDOHelper150.SDOHelper.Read(stockRecord, "DEPT_NUMBER"));
+                                    SDOHelper150.SDOHelper.Write(oInvoiceItem, "UNIT_OF_SALE", (string) SDOHelper150.SDOHelper.Read(stockRecord, "UNIT_OF_SALE"));
                                     // A non-zero configured department replaces the one from the
                                     // stock record.
                                     if (this.m_Config.m_nDeptNumber != 0)
@@ -915,41 +909,34 @@ namespace SageLink
                                     // Same tax code rule as the end-of-day invoice: 9 by default,
                                     // the account code when it overrides product tax, otherwise
                                     // the mapped code for index 0 to 10.
-                                    int index = 9;
-                                    if (flag)
+                                    int nTaxCode = 9;
+                                    if (overrideProductTax)
                                     {
-                                        index = num4;
+                                        nTaxCode = defaultTaxCode;
                                     }
-                                    else if (struct2.nTax < 11)
+                                    else if (invoiceItemStruct.nTax < 11)
                                     {
-                                        index = this.m_Config.SageTaxCodes[struct2.nTax];
+                                        nTaxCode = this.m_Config.SageTaxCodes[invoiceItemStruct.nTax];
                                     }
-                                    string str4 = "T" + index + "_RATE";
-                                    double num6 = (double) SDOHelper150.SDOHelper.Read(data, str4);
-                                    int num9 = struct2.lQty;
-                                    double num10 = struct2.lValue;
-                                    double num3 = (num10 / 100.0) / ((double) num9);
-                                    double num8 = ((num9 * num3) * num6) / 100.0;
-                                    double num2 = (num9 * num3) - num8;
-                                    // Only the last assignments reach the item. For lQty 3, lValue
-                                    // 1500 and lTaxAmt 300 it writes QTY_ORDER 3, NET_AMOUNT
-                                    // 15.00, TAX_AMOUNT 3.00 and UNIT_PRICE 18.00.
-                                    double num11 = struct2.lTaxAmt;
-                                    double num7 = num11 / 100.0;
-                                    double num12 = struct2.lValue;
-                                    num8 = num12 / 100.0;
-                                    num3 = num8 + num7;
-                                    SDOHelper150.SDOHelper.Write(oInvoiceItem, "QTY_ORDER", num9);
-                                    SDOHelper150.SDOHelper.Write(oInvoiceItem, "UNIT_PRICE", num3);
-                                    SDOHelper150.SDOHelper.Write(oInvoiceItem, "NET_AMOUNT", num8);
-                                    SDOHelper150.SDOHelper.Write(oInvoiceItem, "TAX_AMOUNT", num7);
+                                    string taxRateField = "T" + nTaxCode + "_RATE";
+                                    double taxRate = (double) SDOHelper150.SDOHelper.Read(controlData, taxRateField);
+                                    int quantity = invoiceItemStruct.lQty;
+                                    // For lQty 3, lValue 1500 and lTaxAmt 300 it writes QTY_ORDER
+                                    // 3, NET_AMOUNT 15.00, TAX_AMOUNT 3.00 and UNIT_PRICE 18.00.
+                                    double taxAmount = invoiceItemStruct.lTaxAmt / 100.0;
+                                    double netAmount = invoiceItemStruct.lValue / 100.0;
+                                    double unitPrice = netAmount + taxAmount;
+                                    SDOHelper150.SDOHelper.Write(oInvoiceItem, "QTY_ORDER", quantity);
+                                    SDOHelper150.SDOHelper.Write(oInvoiceItem, "UNIT_PRICE", unitPrice);
+                                    SDOHelper150.SDOHelper.Write(oInvoiceItem, "NET_AMOUNT", netAmount);
+                                    SDOHelper150.SDOHelper.Write(oInvoiceItem, "TAX_AMOUNT", taxAmount);
                                     SDOHelper150.SDOHelper.Write(oInvoiceItem, "UNIT_OF_SALE", "");
-                                    SDOHelper150.SDOHelper.Write(oInvoiceItem, "FULL_NET_AMOUNT", num8);
-                                    SDOHelper150.SDOHelper.Write(oInvoiceItem, "TAX_CODE", index);
-                                    SDOHelper150.SDOHelper.Write(oInvoiceItem, "TAX_RATE", num6);
+                                    SDOHelper150.SDOHelper.Write(oInvoiceItem, "FULL_NET_AMOUNT", netAmount);
+                                    SDOHelper150.SDOHelper.Write(oInvoiceItem, "TAX_CODE", nTaxCode);
+                                    SDOHelper150.SDOHelper.Write(oInvoiceItem, "TAX_RATE", taxRate);
                                     // Running gross total in hundredths, rounded so that a line
                                     // of 0.29 adds 29. The example above adds 1800.
-                                    num5 += (int) Math.Round((num8 + num7) * 100.0);
+                                    totalHundredths += (int) Math.Round((netAmount + taxAmount) * 100.0);
                                 }
                             }
                         }
@@ -960,9 +947,9 @@ namespace SageLink
                     // lAccAdj carries the opposite sign to the posted total, so a total of 1800
                     // matches an lAccAdj of -1800. A mismatch only adds a warning, and the invoice
                     // stays posted.
-                    if (num5 != -Invoice.lAccAdj)
+                    if (totalHundredths != -Invoice.lAccAdj)
                     {
-                        this.m_Results.New_Warning(1, Invoice.lCustHeaderID, invoiceNumber, num5 / 100.0, -Invoice.lAccAdj / 100.0);
+                        this.m_Results.New_Warning(1, Invoice.lCustHeaderID, invoiceNumber, totalHundredths / 100.0, -Invoice.lAccAdj / 100.0);
                     }
                     this.m_Results.New_CustomerInvoice(invoiceNumber);
                 }
@@ -972,9 +959,9 @@ namespace SageLink
                     invoiceNumber = 0;
                 }
             }
-            catch (Exception exception1)
+            catch (Exception exception)
             {
-                this.m_Results.New_Exception("NEW CUSTOMER INV FAILED WITH ERROR:", exception1.Message);
+                this.m_Results.New_Exception("NEW CUSTOMER INV FAILED WITH ERROR:", exception.Message);
                 invoiceNumber = 0;
             }
             return invoiceNumber;
