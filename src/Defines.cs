@@ -53,7 +53,7 @@ namespace SageLink
         /// These two values must stay distinct from each other and from any real invoice number
         /// they are compared against.
         /// </summary>
-        public const int NewInvoice = 99999999;
+        public const int NoSageRefInvoice = 99999999;
         public const int FailedInvoice = 99999998;
     }
 

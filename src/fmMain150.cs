@@ -47,7 +47,7 @@ namespace SageLink
                 // methods call InitSettings the first time they are used.
                 if (this.m_Config.m_bCalledByCommand && !this.InitSettings())
                 {
-                    this.m_Results.New_Error(6, 0, 0, 0, 0);
+                    this.m_Results.New_Error((int) DBG_CODE.ErrorOccurred, 0, 0, 0, 0);
                     if (this.m_Config.m_bDisplayMessages)
                     {
                         MessageBox.Show("Init error", "");
@@ -56,7 +56,7 @@ namespace SageLink
             }
             catch (Exception exception)
             {
-                this.m_Results.New_Error(6, 0, 0, 0, 0);
+                this.m_Results.New_Error((int) DBG_CODE.ErrorOccurred, 0, 0, 0, 0);
                 if (this.m_Config.m_bDisplayMessages)
                 {
                     MessageBox.Show(exception.Message, "");
@@ -313,7 +313,7 @@ namespace SageLink
             // record it.
             if (!bGotNext)
             {
-                this.m_Results.New_Error(8, 0, 0, 0, 0);
+                this.m_Results.New_Error((int) DBG_CODE.TMSConnectionFailed, 0, 0, 0, 0);
             }
         }
 
@@ -382,7 +382,7 @@ namespace SageLink
                     // recorded and none of this sequence's sales are posted.
                     if (!salesRecord.Find(false))
                     {
-                        this.m_Results.New_Error(4, 0, 0, this.m_Config.m_szSage_AccForSales, 0);
+                        this.m_Results.New_Error((int) DBG_CODE.SageAccountNotFound, 0, 0, this.m_Config.m_szSage_AccForSales, 0);
                         return;
                     }
                     SDOHelper150.SDOHelper.Write(post.Header, "ACCOUNT_REF", SDOHelper150.SDOHelper.Read(salesRecord, "ACCOUNT_REF"));
@@ -436,14 +436,14 @@ namespace SageLink
                         // and left off the invoice. The loop goes on with the rest.
                         if (szSageCode == "")
                         {
-                            this.m_Results.New_Error(1, 0, nInvoiceNumber, invoiceItemStruct.szItemText, 0);
+                            this.m_Results.New_Error((int) DBG_CODE.ItemSageCodeMissing, 0, nInvoiceNumber, invoiceItemStruct.szItemText, 0);
                         }
                         else
                         {
                             SDOHelper150.SDOHelper.Write(stockRecord, "STOCK_CODE", szSageCode);
                             if (!stockRecord.Find(false))
                             {
-                                this.m_Results.New_Error(2, 0, nInvoiceNumber, invoiceItemStruct.szItemText, szSageCode);
+                                this.m_Results.New_Error((int) DBG_CODE.StockItemNotFound, 0, nInvoiceNumber, invoiceItemStruct.szItemText, szSageCode);
                             }
                             else
                             {
@@ -506,7 +506,7 @@ namespace SageLink
                         }
                         else
                         {
-                            this.m_Results.New_Error(3, 0, nInvoiceNumber, 0, 0);
+                            this.m_Results.New_Error((int) DBG_CODE.FailedToPostEODSales, 0, nInvoiceNumber, 0, 0);
                             nInvoiceNumber = 0;
                         }
                     }
@@ -583,7 +583,7 @@ namespace SageLink
                             }
                             else
                             {
-                                this.m_Results.New_Error(5, 0, 0, invoiceItemStruct.szItemText, invoiceItemStruct.szSageCode);
+                                this.m_Results.New_Error((int) DBG_CODE.FailedToPostSalesItem, 0, 0, invoiceItemStruct.szItemText, invoiceItemStruct.szSageCode);
                             }
                         }
                     }
@@ -620,7 +620,7 @@ namespace SageLink
                         {
                             // Lines with no nominal code are reported and left out of both the
                             // journals and the tax total.
-                            this.m_Results.New_Error(1, 0, 0, invoiceItemStruct.szItemText, 0);
+                            this.m_Results.New_Error((int) DBG_CODE.ItemSageCodeMissing, 0, 0, invoiceItemStruct.szItemText, 0);
                             continue;
                         }
 
@@ -677,7 +677,7 @@ namespace SageLink
                         
                         if (!salesTransaction.Update())
                         {
-                            this.m_Results.New_Error(3, 0, 0, 0, 0);
+                            this.m_Results.New_Error((int) DBG_CODE.FailedToPostEODSales, 0, 0, 0, 0);
                         }
                         atLeastOneGoodItem = true;
                     }
@@ -717,7 +717,7 @@ namespace SageLink
                             SDOHelper150.SDOHelper.Write(split, "DETAILS", "Tax");
                             if (!taxAdjustment.Update())
                             {
-                                this.m_Results.New_Error(3, 0, 0, 0, 0);
+                                this.m_Results.New_Error((int) DBG_CODE.FailedToPostEODSales, 0, 0, 0, 0);
                             }
                         }
                         // Counts the whole journal batch as one result, with no invoice number.
@@ -755,7 +755,7 @@ namespace SageLink
             int nInvoices = this.m_SageDB.NumberOfPendingInvoices(nBranchID);
             if (nInvoices == -1)
             {
-                this.m_Results.New_Error(8, 0, 0, 0, 0);
+                this.m_Results.New_Error((int) DBG_CODE.TMSConnectionFailed, 0, 0, 0, 0);
             }
             else if (nInvoices == 0)
             {
@@ -784,8 +784,8 @@ namespace SageLink
                     // be told apart.
                     if (invoice.szSageRef == "")
                     {
-                        this.m_SageDB.FlagInvoiceAsPosted(0x5f5e0ff);
-                        this.m_Results.New_Error(7, invoice.lCustHeaderID, 0, invoice.nCustomerNumber, 0);
+                        this.m_SageDB.FlagInvoiceAsPosted(Defines.NoSageRefInvoice);
+                        this.m_Results.New_Error((int) DBG_CODE.CustomerSageCodeMissing, invoice.lCustHeaderID, 0, invoice.nCustomerNumber, 0);
                     }
                     else
                     {
@@ -800,7 +800,7 @@ namespace SageLink
                         {
                             // The marker for a failed post, distinct from the one for a missing
                             // account reference.
-                            this.m_SageDB.FlagInvoiceAsPosted(0x5f5e0fe);
+                            this.m_SageDB.FlagInvoiceAsPosted(Defines.FailedInvoice);
                         }
                     }
                     if (this.m_Info != null)
@@ -840,7 +840,7 @@ namespace SageLink
                 SDOHelper150.SDOHelper.Write(salesRecord, "ACCOUNT_REF", Invoice.szSageRef);
                 if (!salesRecord.Find(false))
                 {
-                    this.m_Results.New_Error(4, Invoice.lCustHeaderID, 0, Invoice.szSageRef, 0);
+                    this.m_Results.New_Error((int) DBG_CODE.SageAccountNotFound, Invoice.lCustHeaderID, 0, Invoice.szSageRef, 0);
                     return 0;
                 }
                 SDOHelper150.SDOHelper.Write(post.Header, "ACCOUNT_REF", SDOHelper150.SDOHelper.Read(salesRecord, "ACCOUNT_REF"));
@@ -873,24 +873,24 @@ namespace SageLink
                 int nItemResult;
                 // -2 ends the item list and -1 skips one entry. Only items with nFile 1 become
                 // invoice lines.
-                while ((nItemResult = this.m_SageDB.SageGetNextInvoiceItem(ref invoiceItemStruct)) != -2)
+                while ((nItemResult = this.m_SageDB.SageGetNextInvoiceItem(ref invoiceItemStruct)) != Defines.Ret_EOF)
                 {
-                    if (nItemResult != -1)
+                    if (nItemResult != Defines.Ret_ITEMERROR)
                     {
                         string szSageCode;
-                        if (invoiceItemStruct.nFile == 1)
+                        if (invoiceItemStruct.nFile == (int) icrCloudStar.DBG_FILE.DBG_FILE_PLU)
                         {
                             szSageCode = invoiceItemStruct.szSageCode;
                             if (szSageCode == "")
                             {
-                                this.m_Results.New_Error(1, Invoice.lCustHeaderID, invoiceNumber, invoiceItemStruct.nRecord, 0);
+                                this.m_Results.New_Error((int) DBG_CODE.ItemSageCodeMissing, Invoice.lCustHeaderID, invoiceNumber, invoiceItemStruct.nRecord, 0);
                             }
                             else
                             {
                                 SDOHelper150.SDOHelper.Write(stockRecord, "STOCK_CODE", szSageCode);
                                 if (!stockRecord.Find(false))
                                 {
-                                    this.m_Results.New_Error(2, Invoice.lCustHeaderID, invoiceNumber, szSageCode, 0);
+                                    this.m_Results.New_Error((int) DBG_CODE.StockItemNotFound, Invoice.lCustHeaderID, invoiceNumber, szSageCode, 0);
                                 }
                                 else
                                 {
@@ -949,13 +949,13 @@ namespace SageLink
                     // stays posted.
                     if (totalHundredths != -Invoice.lAccAdj)
                     {
-                        this.m_Results.New_Warning(1, Invoice.lCustHeaderID, invoiceNumber, totalHundredths / 100.0, -Invoice.lAccAdj / 100.0);
+                        this.m_Results.New_Warning((int) DBG_CODE.SageInvoiceTotalMismatch, Invoice.lCustHeaderID, invoiceNumber, totalHundredths / 100.0, -Invoice.lAccAdj / 100.0);
                     }
                     this.m_Results.New_CustomerInvoice(invoiceNumber);
                 }
                 else
                 {
-                    this.m_Results.New_Error(3, Invoice.lCustHeaderID, invoiceNumber, 0, 0);
+                    this.m_Results.New_Error((int) DBG_CODE.FailedToPostCustomerInvoice, Invoice.lCustHeaderID, invoiceNumber, 0, 0);
                     invoiceNumber = 0;
                 }
             }

@@ -740,7 +740,7 @@ namespace SageLink
                 // the three outcomes stay apart in the TMS.
                 if (Invoice.szSageRef == "")
                 {
-                    m_SageDB.FlagInvoiceAsPosted(99999999);
+                    m_SageDB.FlagInvoiceAsPosted(Defines.NoSageRefInvoice);
                     m_Results.New_Error((int)DBG_CODE.CustomerSageCodeMissing, Invoice.lCustHeaderID, 0, Invoice.nCustomerNumber, 0);
                 }
                 else
@@ -753,7 +753,7 @@ namespace SageLink
                     }
                     else
                     {
-                        m_SageDB.FlagInvoiceAsPosted(99999998);
+                        m_SageDB.FlagInvoiceAsPosted(Defines.FailedInvoice);
                     }
                 }
                 if (m_Info != null)
@@ -825,9 +825,9 @@ namespace SageLink
                 // A result of -2 ends the item list and -1 skips the current record. Only PLU
                 // records become invoice lines, and any other file type is ignored without an
                 // error.
-                while ((nResult = m_SageDB.SageGetNextInvoiceItem(ref oInvoiceItem)) != -2)		// next item
+                while ((nResult = m_SageDB.SageGetNextInvoiceItem(ref oInvoiceItem)) != Defines.Ret_EOF)		// next item
                 {
-                    if (nResult != -1)
+                    if (nResult != Defines.Ret_ITEMERROR)
                     {
                         switch (oInvoiceItem.nFile)
                         {

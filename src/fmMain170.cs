@@ -40,12 +40,12 @@ namespace SageLink {
             try {
                 this.m_SageDB.Init();
                 if (m_Config.m_bCalledByCommand && !this.InitSettings()) {
-                    m_Results.New_Error(6, 0, 0, 0, 0);
+                    m_Results.New_Error((int)DBG_CODE.ErrorOccurred, 0, 0, 0, 0);
                     if (m_Config.m_bDisplayMessages) { MessageBox.Show("Init error", ""); }
                 }
             }
             catch (Exception ex) {
-                m_Results.New_Error(6, 0, 0, 0, 0);
+                m_Results.New_Error((int)DBG_CODE.ErrorOccurred, 0, 0, 0, 0);
                 if (m_Config.m_bDisplayMessages) { MessageBox.Show(ex.Message, ""); }
             }
         }
@@ -147,7 +147,7 @@ namespace SageLink {
             }
             m_Info.Dispose();
             if (!bGet) {
-                m_Results.New_Error(8, 0, 0, 0, 0);
+                m_Results.New_Error((int)DBG_CODE.TMSConnectionFailed, 0, 0, 0, 0);
             }
         }
 
@@ -203,7 +203,7 @@ namespace SageLink {
                 SDOHelper.Write(Post.Header, "INVOICE_NUMBER", nInvNum);
                 SDOHelper.Write(Sales, "ACCOUNT_REF", m_Config.m_szSage_AccForSales);
                 if (!Sales.Find(false)) {
-                    m_Results.New_Error(4, 0, 0, m_Config.m_szSage_AccForSales, 0);
+                    m_Results.New_Error((int)DBG_CODE.SageAccountNotFound, 0, 0, m_Config.m_szSage_AccForSales, 0);
                     return;
                 }
                 SDOHelper.Write(Post.Header, "ACCOUNT_REF", (string)SDOHelper.Read(Sales, "ACCOUNT_REF"));
@@ -260,12 +260,12 @@ namespace SageLink {
                     }
                     String szSageCode = ProdItem.szSageCode;
                     if (szSageCode == "") {
-                        m_Results.New_Error(1, 0, nInvNum, ProdItem.szItemText, 0);
+                        m_Results.New_Error((int)DBG_CODE.ItemSageCodeMissing, 0, nInvNum, ProdItem.szItemText, 0);
                         continue;
                     }
                     SDOHelper.Write(Stock, "STOCK_CODE", szSageCode);
                     if (!Stock.Find(false)) {
-                        m_Results.New_Error(2, 0, nInvNum, ProdItem.szItemText, szSageCode);
+                        m_Results.New_Error((int)DBG_CODE.StockItemNotFound, 0, nInvNum, ProdItem.szItemText, szSageCode);
                         continue;
                     }
                     StockItem = (SageDataObject170.InvoiceItem)SDOHelper.Add(Post.Items);
@@ -307,7 +307,7 @@ namespace SageLink {
                         m_Results.New_Invoice(nInvNum);
                     }
                     else {
-                        m_Results.New_Error(3, 0, nInvNum, 0, 0);
+                        m_Results.New_Error((int)DBG_CODE.FailedToPostEODSales, 0, nInvNum, 0, 0);
                         nInvNum = 0;
                     }
                 }
@@ -378,7 +378,7 @@ namespace SageLink {
                             m_Results.New_Payment();
                         }
                         else {
-                            m_Results.New_Error(5, 0, 0, FixedTotal.szItemText, FixedTotal.szSageCode);
+                            m_Results.New_Error((int)DBG_CODE.FailedToPostSalesItem, 0, 0, FixedTotal.szItemText, FixedTotal.szSageCode);
                         }
                     }
                 }
@@ -416,7 +416,7 @@ namespace SageLink {
                 }
                 String szSageCode = Prod.szSageCode;
                 if (szSageCode == "") {
-                    m_Results.New_Error(1, 0, 0, Prod.szItemText, 0);
+                    m_Results.New_Error((int)DBG_CODE.ItemSageCodeMissing, 0, 0, Prod.szItemText, 0);
                     continue;
                 }
                 nTaxCode = 9;
@@ -458,7 +458,7 @@ namespace SageLink {
                 SDOHelper.Write(Items, "DEPT_NUMBER", m_Config.m_nDeptNumber);
                 SDOHelper.Write(Items, "DETAILS", Prod.szItemText);
                 if (!Post.Update()) {
-                    m_Results.New_Error(3, 0, 0, 0, 0);
+                    m_Results.New_Error((int)DBG_CODE.FailedToPostEODSales, 0, 0, 0, 0);
                 }
                 bRecordsProcessed = true;
                 Post = null;
@@ -495,7 +495,7 @@ namespace SageLink {
                     SDOHelper.Write(Items, "DATE", (DateTime)SDOHelper.Read(Post.Header, "DATE"));
                     SDOHelper.Write(Items, "DETAILS", "Tax");
                     if (!Post.Update()) {
-                        m_Results.New_Error(3, 0, 0, 0, 0);
+                        m_Results.New_Error((int)DBG_CODE.FailedToPostEODSales, 0, 0, 0, 0);
                     }
                 }
 
@@ -525,7 +525,7 @@ namespace SageLink {
             // -1 means the pending count could not be read, and 0 means there is nothing to post.
             int nCustInvoices = m_SageDB.NumberOfPendingInvoices(nBranchID);
             if (nCustInvoices == -1) { // Result is error code
-                m_Results.New_Error(8, 0, 0, 0, 0);
+                m_Results.New_Error((int)DBG_CODE.TMSConnectionFailed, 0, 0, 0, 0);
                 return;
             }
             if (nCustInvoices == 0) { // Result is nothing to post
@@ -550,8 +550,8 @@ namespace SageLink {
             // account has no Sage reference.
             while (m_SageDB.SageGetNextInvoice(ref CustInvoice)) {
                 if (CustInvoice.szSageRef == "") { // No Sage Ref for Account
-                    m_SageDB.FlagInvoiceAsPosted(99999999);
-                    m_Results.New_Error(7, (int)CustInvoice.lCustHeaderID, 0, CustInvoice.nCustomerNumber, 0);
+                    m_SageDB.FlagInvoiceAsPosted(Defines.NoSageRefInvoice);
+                    m_Results.New_Error((int)DBG_CODE.CustomerSageCodeMissing, (int)CustInvoice.lCustHeaderID, 0, CustInvoice.nCustomerNumber, 0);
                 }
                 else {
                     // NewCustomerInvoice returns 0 for every failure, including a missing account,
@@ -562,7 +562,7 @@ namespace SageLink {
                         m_SageDB.FlagInvoiceAsPosted(NewInvoiceResult);
                     }
                     else {
-                        m_SageDB.FlagInvoiceAsPosted(99999998);
+                        m_SageDB.FlagInvoiceAsPosted(Defines.FailedInvoice);
                     }
                 }
                 if (m_Info != null) {
@@ -595,7 +595,7 @@ namespace SageLink {
                 SDOHelper.Write(Post.Header, "INVOICE_NUMBER", nInvNum);
                 SDOHelper.Write(Sales, "ACCOUNT_REF", Invoice.szSageRef);
                 if (!Sales.Find(false)) {
-                    m_Results.New_Error(4, (int)Invoice.lCustHeaderID, 0, Invoice.szSageRef, 0);
+                    m_Results.New_Error((int)DBG_CODE.SageAccountNotFound, (int)Invoice.lCustHeaderID, 0, Invoice.szSageRef, 0);
                     return 0;
                 }
 
@@ -635,19 +635,19 @@ namespace SageLink {
                 // SageGetNextInvoiceItem returns -2 at the end of the list and -1 for an item it
                 // could not read; a -1 item is skipped with no error recorded. Only items with
                 // nFile 1 become invoice lines; other items are passed over without a record.
-                while ((nRecordReturn = m_SageDB.SageGetNextInvoiceItem(ref ProdItem)) != -2) { // -2 means end of list
-                    if (nRecordReturn == -1) { // Error
+                while ((nRecordReturn = m_SageDB.SageGetNextInvoiceItem(ref ProdItem)) != Defines.Ret_EOF) { // -2 means end of list
+                    if (nRecordReturn == Defines.Ret_ITEMERROR) { // Error
                         continue;
                     }
-                    if (ProdItem.nFile == 1) {      // Item from STOCK
+                    if (ProdItem.nFile == (int)icrCloudStar.DBG_FILE.DBG_FILE_PLU) {      // Item from STOCK
                         String szSageCode = ProdItem.szSageCode;
                         if (szSageCode == "") {
-                            m_Results.New_Error(1, (int)Invoice.lCustHeaderID, nInvNum, ProdItem.nRecord, 0);
+                            m_Results.New_Error((int)DBG_CODE.ItemSageCodeMissing, (int)Invoice.lCustHeaderID, nInvNum, ProdItem.nRecord, 0);
                             continue;
                         }
                         SDOHelper.Write(Stock, "STOCK_CODE", szSageCode);
                         if (!Stock.Find(false)) {
-                            m_Results.New_Error(2, (int)Invoice.lCustHeaderID, nInvNum, szSageCode, 0);
+                            m_Results.New_Error((int)DBG_CODE.StockItemNotFound, (int)Invoice.lCustHeaderID, nInvNum, szSageCode, 0);
                             continue;
                         }
                         
@@ -697,12 +697,12 @@ namespace SageLink {
                     // the invoice still counts as posted. Skipped lines and items with nFile other
                     // than 1 are left out of nTotalCents, so they produce a mismatch.
                     if (nTotalCents != -Invoice.lAccAdj) {
-                        m_Results.New_Warning(1, (int)Invoice.lCustHeaderID, nInvNum, nTotalCents/100.0, -Invoice.lAccAdj/100.0);
+                        m_Results.New_Warning((int)DBG_CODE.SageInvoiceTotalMismatch, (int)Invoice.lCustHeaderID, nInvNum, nTotalCents/100.0, -Invoice.lAccAdj/100.0);
                     }
                     m_Results.New_CustomerInvoice(nInvNum);
                 }
                 else {
-                    m_Results.New_Error(3, (int)Invoice.lCustHeaderID, nInvNum, 0, 0);
+                    m_Results.New_Error((int)DBG_CODE.FailedToPostCustomerInvoice, (int)Invoice.lCustHeaderID, nInvNum, 0, 0);
                     nInvNum = 0;
                 }
                 #endregion
