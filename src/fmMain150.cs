@@ -308,9 +308,8 @@ namespace SageLink
             }
 
             this.m_Info.Dispose();
-            // Error 8 is recorded whenever GetNextSequenceNumber ends the loop, including after
-            // every sequence was handled. A break on branch 0 or on a failed connect does not
-            // record it.
+            // Error 8 is recorded only when GetNextSequenceNumber fails. A break on branch 0, when
+            // no sequence is left, or on a failed connect does not record it.
             if (!bGotNext)
             {
                 this.m_Results.New_Error((int) DBG_CODE.TMSConnectionFailed, 0, 0, 0, 0);
