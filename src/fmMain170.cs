@@ -219,7 +219,7 @@ namespace SageLink {
                 // code. Otherwise the till tax index maps through SageTaxCodes, and an index of 11
                 // or more falls back to 9.
                 Int32 nHeaderTaxCode = (Int16)SDOHelper.Read(Sales, "DEF_TAX_CODE");
-                Boolean bProductTaxCodes = ((sbyte)SDOHelper.Read(Sales, "OVERRIDE_PRODUCT_TAX") == 1);
+                Boolean bOverrideTaxCodes = ((sbyte)SDOHelper.Read(Sales, "OVERRIDE_PRODUCT_TAX") == 1);
                 SDOHelper.Write(Post.Header, "GLOBAL_TAX_CODE", (Int16)nHeaderTaxCode);
                 SDOHelper.Write(Post.Header, "INVOICE_DATE", DateTime.Today);
 
@@ -242,7 +242,7 @@ namespace SageLink {
                 SDOHelper.Write(Post.Header, "INVOICE_TYPE_CODE", (byte)0);
                 SDOHelper.Write(Post.Header, "PAYMENT_TYPE", (byte)4);
 
-                var StockItem = (SageDataObject170.InvoiceItem)null;
+                SageDataObject170.InvoiceItem StockItem;
                 var ProdItem = new InvoiceItemStruct { };
                 bool bFirstProduct = true;
                 bool bRecordsProcessed = false;
@@ -280,11 +280,11 @@ namespace SageLink {
                         SDOHelper.Write(StockItem, "DEPT_NUMBER", m_Config.m_nDeptNumber);
                     }
                     Int32 nTaxCode = 9;
-                    if (bProductTaxCodes) { nTaxCode = nHeaderTaxCode; } 
+                    if (bOverrideTaxCodes) { nTaxCode = nHeaderTaxCode; } 
                     else { if (ProdItem.nTax < 11) nTaxCode = m_Config.SageTaxCodes[ProdItem.nTax]; }
                     // Get Tax Rate from Sage
-                    var sAmex = "T" + nTaxCode + "_RATE";
-                    var dTaxRate = (double)SDOHelper.Read(Control, sAmex);
+                    var szVatRate = "T" + nTaxCode + "_RATE";
+                    var dTaxRate = (double)SDOHelper.Read(Control, szVatRate);
                     // Quantity = 1, so unit price = total Price inc tax. 
                     Int32 nQty = 1;
                     var dTaxAmt = ProdItem.lTaxAmt / 100.0;
@@ -362,18 +362,18 @@ namespace SageLink {
                             }
                         }
                         // Payment / Receipt from Sales Ledger is Tax Excl. Net=Total, Tax=0
-                        var Items = (SageDataObject170.SplitData)SDOHelper.Add(Post.Items);
+                        var Split = (SageDataObject170.SplitData)SDOHelper.Add(Post.Items);
                         // The amount is always positive: lValue -3450 posts 34.50.
-                        double dPrice = Math.Abs(FixedTotal.lValue) / 100.0;
+                        double dNetAmount = Math.Abs(FixedTotal.lValue) / 100.0;
                         // The split's TYPE and DATE are read back from the header so they match
                         // whichever values the header received.
-                        SDOHelper.Write(Items, "TYPE", SDOHelper.Read(Post.Header, "TYPE"));
-                        SDOHelper.Write(Items, "NOMINAL_CODE", FixedTotal.szSageCode);
-                        SDOHelper.Write(Items, "TAX_CODE", (short)9);
-                        SDOHelper.Write(Items, "NET_AMOUNT", dPrice);
-                        SDOHelper.Write(Items, "TAX_AMOUNT", (double)0);
-                        SDOHelper.Write(Items, "DATE", (DateTime)SDOHelper.Read(Post.Header, "DATE"));
-                        SDOHelper.Write(Items, "DETAILS", (string)SDOHelper.Read(Post.Header, "DETAILS"));
+                        SDOHelper.Write(Split, "TYPE", SDOHelper.Read(Post.Header, "TYPE"));
+                        SDOHelper.Write(Split, "NOMINAL_CODE", FixedTotal.szSageCode);
+                        SDOHelper.Write(Split, "TAX_CODE", (short)9);
+                        SDOHelper.Write(Split, "NET_AMOUNT", dNetAmount);
+                        SDOHelper.Write(Split, "TAX_AMOUNT", (double)0);
+                        SDOHelper.Write(Split, "DATE", (DateTime)SDOHelper.Read(Post.Header, "DATE"));
+                        SDOHelper.Write(Split, "DETAILS", (string)SDOHelper.Read(Post.Header, "DETAILS"));
                         if (Post.Update()) {
                             m_Results.New_Payment();
                         }
@@ -400,10 +400,10 @@ namespace SageLink {
             var Prod = new InvoiceItemStruct { };
             Boolean bFirstProduct = true;
             Boolean bRecordsProcessed = false;
-            SageDataObject170.SplitData Items;
+            SageDataObject170.SplitData Split;
             Int32 nTaxCode;
-            String szAmex;
-            Double dPrice, dTaxTot = 0;
+            String szVatRate;
+            Double dNetAmount, dTaxTot = 0;
             SageDataObject170.TransactionPost Post;
             SageDataObject170.ControlData Control;
 
@@ -422,23 +422,23 @@ namespace SageLink {
                 nTaxCode = 9;
                 if (Prod.nTax < 11) { nTaxCode = m_Config.SageTaxCodes[Prod.nTax]; }
                 // Get Tax Rate from Sage
-                szAmex = "T" + nTaxCode + "_RATE";
-                var dTaxRate = (double)SDOHelper.Read(Control, szAmex);
+                szVatRate = "T" + nTaxCode + "_RATE";
+                var dTaxRate = (double)SDOHelper.Read(Control, szVatRate);
                 Double dTaxAmt = Prod.lTaxAmt / 100.0;
                 // Added before the update, so the tax of a line whose update failed is still in
                 // the total. Lines skipped for an empty code are not included.
                 dTaxTot += dTaxAmt;
-                dPrice = Prod.lValue / 100.0;
+                dNetAmount = Prod.lValue / 100.0;
                 Post = (SageDataObject170.TransactionPost)m_oWS.CreateObject("TransactionPost");
                 // The sign picks TYPE and the amount is then posted as an absolute value. For
                 // example, lValue -1250 posts 12.50 with TYPE 15.
-                if (dPrice < 0) {
+                if (dNetAmount < 0) {
                     SDOHelper.Write(Post.Header, "TYPE", (byte)15);
                 }
                 else {
                     SDOHelper.Write(Post.Header, "TYPE", (byte)16);
                 }
-                dPrice = Math.Abs(dPrice);
+                dNetAmount = Math.Abs(dNetAmount);
                 SDOHelper.Write(Post.Header, "DATE", DateTime.Today);
                 if (m_Config.m_bUsePollingDate) {
                     if (PostHeader.szDate.Length != 0) { // Only possible to assign a date if we have one!
@@ -448,21 +448,21 @@ namespace SageLink {
                 SDOHelper.Write(Post.Header, "POSTED_DATE", DateTime.Today);
                 SDOHelper.Write(Post.Header, "DETAILS", m_Config.m_szDetails_Sales);
                 SDOHelper.Write(Post.Header, "INV_REF", "SEQ" + nSequenceNumber);
-                Items = (SageDataObject170.SplitData)SDOHelper.Add(Post.Items);
-                SDOHelper.Write(Items, "TYPE", SDOHelper.Read(Post.Header, "TYPE"));
-                SDOHelper.Write(Items, "NOMINAL_CODE", szSageCode);
-                SDOHelper.Write(Items, "TAX_CODE", (short)nTaxCode);
-                SDOHelper.Write(Items, "NET_AMOUNT", dPrice);
-                SDOHelper.Write(Items, "TAX_AMOUNT", (double)0);
-                SDOHelper.Write(Items, "DATE", (DateTime)SDOHelper.Read(Post.Header, "DATE"));
-                SDOHelper.Write(Items, "DEPT_NUMBER", m_Config.m_nDeptNumber);
-                SDOHelper.Write(Items, "DETAILS", Prod.szItemText);
+                Split = (SageDataObject170.SplitData)SDOHelper.Add(Post.Items);
+                SDOHelper.Write(Split, "TYPE", SDOHelper.Read(Post.Header, "TYPE"));
+                SDOHelper.Write(Split, "NOMINAL_CODE", szSageCode);
+                SDOHelper.Write(Split, "TAX_CODE", (short)nTaxCode);
+                SDOHelper.Write(Split, "NET_AMOUNT", dNetAmount);
+                SDOHelper.Write(Split, "TAX_AMOUNT", (double)0);
+                SDOHelper.Write(Split, "DATE", (DateTime)SDOHelper.Read(Post.Header, "DATE"));
+                SDOHelper.Write(Split, "DEPT_NUMBER", m_Config.m_nDeptNumber);
+                SDOHelper.Write(Split, "DETAILS", Prod.szItemText);
                 if (!Post.Update()) {
                     m_Results.New_Error((int)DBG_CODE.FailedToPostEODSales, 0, 0, 0, 0);
                 }
                 bRecordsProcessed = true;
                 Post = null;
-                Items = null;
+                Split = null;
             }
             if (bRecordsProcessed) {
                 // Add Tax as Nom Adj.
@@ -485,15 +485,15 @@ namespace SageLink {
                     SDOHelper.Write(Post.Header, "DETAILS", m_Config.m_szDetails_Sales);
                     SDOHelper.Write(Post.Header, "INV_REF", "SEQ" + nSequenceNumber);
 
-                    Items = (SageDataObject170.SplitData)SDOHelper.Add(Post.Items);
+                    Split = (SageDataObject170.SplitData)SDOHelper.Add(Post.Items);
 
-                    SDOHelper.Write(Items, "TYPE", SDOHelper.Read(Post.Header, "TYPE"));
-                    SDOHelper.Write(Items, "NOMINAL_CODE", "2200");
-                    SDOHelper.Write(Items, "TAX_CODE", (short)1);
-                    SDOHelper.Write(Items, "NET_AMOUNT", dTaxTot);
-                    SDOHelper.Write(Items, "TAX_AMOUNT", (double)0);
-                    SDOHelper.Write(Items, "DATE", (DateTime)SDOHelper.Read(Post.Header, "DATE"));
-                    SDOHelper.Write(Items, "DETAILS", "Tax");
+                    SDOHelper.Write(Split, "TYPE", SDOHelper.Read(Post.Header, "TYPE"));
+                    SDOHelper.Write(Split, "NOMINAL_CODE", "2200");
+                    SDOHelper.Write(Split, "TAX_CODE", (short)1);
+                    SDOHelper.Write(Split, "NET_AMOUNT", dTaxTot);
+                    SDOHelper.Write(Split, "TAX_AMOUNT", (double)0);
+                    SDOHelper.Write(Split, "DATE", (DateTime)SDOHelper.Read(Post.Header, "DATE"));
+                    SDOHelper.Write(Split, "DETAILS", "Tax");
                     if (!Post.Update()) {
                         m_Results.New_Error((int)DBG_CODE.FailedToPostEODSales, 0, 0, 0, 0);
                     }
@@ -551,7 +551,7 @@ namespace SageLink {
             while (m_SageDB.SageGetNextInvoice(ref CustInvoice)) {
                 if (CustInvoice.szSageRef == "") { // No Sage Ref for Account
                     m_SageDB.FlagInvoiceAsPosted(Defines.NoSageRefInvoice);
-                    m_Results.New_Error((int)DBG_CODE.CustomerSageCodeMissing, (int)CustInvoice.lCustHeaderID, 0, CustInvoice.nCustomerNumber, 0);
+                    m_Results.New_Error((int)DBG_CODE.CustomerSageCodeMissing, CustInvoice.lCustHeaderID, 0, CustInvoice.nCustomerNumber, 0);
                 }
                 else {
                     // NewCustomerInvoice returns 0 for every failure, including a missing account,
@@ -595,7 +595,7 @@ namespace SageLink {
                 SDOHelper.Write(Post.Header, "INVOICE_NUMBER", nInvNum);
                 SDOHelper.Write(Sales, "ACCOUNT_REF", Invoice.szSageRef);
                 if (!Sales.Find(false)) {
-                    m_Results.New_Error((int)DBG_CODE.SageAccountNotFound, (int)Invoice.lCustHeaderID, 0, Invoice.szSageRef, 0);
+                    m_Results.New_Error((int)DBG_CODE.SageAccountNotFound, Invoice.lCustHeaderID, 0, Invoice.szSageRef, 0);
                     return 0;
                 }
 
@@ -610,7 +610,7 @@ namespace SageLink {
                 SDOHelper.Write(Post.Header, "CONTACT_NAME", (string)SDOHelper.Read(Sales, "CONTACT_NAME"));
 
                 Int32 nHeaderTaxCode = (Int16)SDOHelper.Read(Sales, "DEF_TAX_CODE");
-                Boolean bProductTaxCodes = ((sbyte)SDOHelper.Read(Sales, "OVERRIDE_PRODUCT_TAX") == 1);
+                Boolean bOverrideTaxCodes = ((sbyte)SDOHelper.Read(Sales, "OVERRIDE_PRODUCT_TAX") == 1);
 
                 SDOHelper.Write(Post.Header, "GLOBAL_TAX_CODE", (Int16)nHeaderTaxCode);
                 // Unlike the end-of-day invoice, the customer invoice always uses the till date.
@@ -642,12 +642,12 @@ namespace SageLink {
                     if (ProdItem.nFile == (int)icrCloudStar.DBG_FILE.DBG_FILE_PLU) {      // Item from STOCK
                         String szSageCode = ProdItem.szSageCode;
                         if (szSageCode == "") {
-                            m_Results.New_Error((int)DBG_CODE.ItemSageCodeMissing, (int)Invoice.lCustHeaderID, nInvNum, ProdItem.nRecord, 0);
+                            m_Results.New_Error((int)DBG_CODE.ItemSageCodeMissing, Invoice.lCustHeaderID, nInvNum, ProdItem.nRecord, 0);
                             continue;
                         }
                         SDOHelper.Write(Stock, "STOCK_CODE", szSageCode);
                         if (!Stock.Find(false)) {
-                            m_Results.New_Error((int)DBG_CODE.StockItemNotFound, (int)Invoice.lCustHeaderID, nInvNum, szSageCode, 0);
+                            m_Results.New_Error((int)DBG_CODE.StockItemNotFound, Invoice.lCustHeaderID, nInvNum, szSageCode, 0);
                             continue;
                         }
                         
@@ -662,7 +662,7 @@ namespace SageLink {
                         }
 
                         Int32 nTaxCode = 9;
-                        if (bProductTaxCodes) {
+                        if (bOverrideTaxCodes) {
                             nTaxCode = nHeaderTaxCode;
                         }
                         else {
@@ -671,8 +671,8 @@ namespace SageLink {
                             }
                         }
                         // Get Tax Rate from Sage
-                        var sAmex = "T" + nTaxCode + "_RATE";
-                        var dTaxRate = (double)SDOHelper.Read(Control, sAmex);
+                        var szVatRate = "T" + nTaxCode + "_RATE";
+                        var dTaxRate = (double)SDOHelper.Read(Control, szVatRate);
                         Int32 nQty = ProdItem.lQty;
                         Double dTaxAmt = ProdItem.lTaxAmt / 100.0;
                         Double dNetAmount = ProdItem.lValue / 100.0;
@@ -697,12 +697,12 @@ namespace SageLink {
                     // the invoice still counts as posted. Skipped lines and items with nFile other
                     // than 1 are left out of nTotalCents, so they produce a mismatch.
                     if (nTotalCents != -Invoice.lAccAdj) {
-                        m_Results.New_Warning((int)DBG_CODE.SageInvoiceTotalMismatch, (int)Invoice.lCustHeaderID, nInvNum, nTotalCents/100.0, -Invoice.lAccAdj/100.0);
+                        m_Results.New_Warning((int)DBG_CODE.SageInvoiceTotalMismatch, Invoice.lCustHeaderID, nInvNum, nTotalCents/100.0, -Invoice.lAccAdj/100.0);
                     }
                     m_Results.New_CustomerInvoice(nInvNum);
                 }
                 else {
-                    m_Results.New_Error((int)DBG_CODE.FailedToPostCustomerInvoice, (int)Invoice.lCustHeaderID, nInvNum, 0, 0);
+                    m_Results.New_Error((int)DBG_CODE.FailedToPostCustomerInvoice, Invoice.lCustHeaderID, nInvNum, 0, 0);
                     nInvNum = 0;
                 }
                 #endregion
