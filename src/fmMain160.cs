@@ -361,7 +361,6 @@ namespace SageLink
                 SDOHelper160.SDOHelper.Write(oINV.Header, "PAYMENT_TYPE", (byte)4);
 
                 InvoiceItemStruct oInvoiceItem = new InvoiceItemStruct();
-                bool bFirstRecord = true;
                 bool AddedItems = false;
                 if (m_Info != null)
                 {
@@ -376,12 +375,6 @@ namespace SageLink
 
                     if (m_Info != null)
                         m_Info.Progess_Step();
-
-                    if (bFirstRecord == true)
-                    {
-                        bFirstRecord = false;
-                    }
-
 
                     string szCode = oInvoiceItem.szSageCode;
                     if (szCode == "")
@@ -556,7 +549,6 @@ namespace SageLink
             {
                 InvoiceItemStruct oInvoiceItem = new InvoiceItemStruct();
 
-                bool bFirstRecord = true;
                 bool AddedItems = false;
                 double TotalVat = 0;
 
@@ -566,12 +558,6 @@ namespace SageLink
 
                 while (m_SageDB.SageGetNextEODDept(ref oInvoiceItem))
                 {
-                    if (bFirstRecord == true)
-                    {
-                        bFirstRecord = false;
-                    }
-
-
                     string szCode = oInvoiceItem.szSageCode;
                     if (szCode == "")
                     {
@@ -606,7 +592,7 @@ namespace SageLink
                             SDOHelper160.SDOHelper.Write(oPost.Header, "TYPE", (byte)16);
                         // The sign has already been captured in the type, so the split amount is
                         // always positive.
-                        TotalAmt = Math.Abs((double)TotalAmt);
+                        TotalAmt = Math.Abs(TotalAmt);
                         SDOHelper160.SDOHelper.Write(oPost.Header, "DATE", System.DateTime.Today);
                         if (((this.m_Config.m_bUsePollingDate == true) && (PostHeader.szDate.Length != 0)))
                             SDOHelper160.SDOHelper.Write(oPost.Header, "DATE", PostHeader.szDate);
@@ -651,7 +637,7 @@ namespace SageLink
                             SDOHelper160.SDOHelper.Write(oPost.Header, "TYPE", (byte)16);
                         // The total is made positive after the type is chosen from its sign,
                         // matching the per-line rule.
-                        TotalVat = Math.Abs((double)TotalVat);
+                        TotalVat = Math.Abs(TotalVat);
                         SDOHelper160.SDOHelper.Write(oPost.Header, "DATE", System.DateTime.Today);
                         if (((this.m_Config.m_bUsePollingDate == true) && (PostHeader.szDate.Length != 0)))
                             SDOHelper160.SDOHelper.Write(oPost.Header, "DATE", PostHeader.szDate);

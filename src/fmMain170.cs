@@ -244,7 +244,6 @@ namespace SageLink {
 
                 SageDataObject170.InvoiceItem StockItem;
                 var ProdItem = new InvoiceItemStruct { };
-                bool bFirstProduct = true;
                 bool bRecordsProcessed = false;
                 if (m_Info != null) {
                     m_Info.Progress_SetMax(PostHeader.nDeptRecs);
@@ -254,9 +253,6 @@ namespace SageLink {
                 while (m_SageDB.SageGetNextEODDept(ref ProdItem)) {
                     if (m_Info != null) {
                         m_Info.Progess_Step();
-                    }
-                    if (bFirstProduct) {
-                        bFirstProduct = false;
                     }
                     String szSageCode = ProdItem.szSageCode;
                     if (szSageCode == "") {
@@ -398,7 +394,6 @@ namespace SageLink {
             try {
             #region POST AS JOURNAL ADJUSTMENT
             var Prod = new InvoiceItemStruct { };
-            Boolean bFirstProduct = true;
             Boolean bRecordsProcessed = false;
             SageDataObject170.SplitData Split;
             Int32 nTaxCode;
@@ -411,9 +406,6 @@ namespace SageLink {
             Control.Read(1);
 
             while (m_SageDB.SageGetNextEODDept(ref Prod)) {
-                if (bFirstProduct) {
-                    bFirstProduct = false;
-                }
                 String szSageCode = Prod.szSageCode;
                 if (szSageCode == "") {
                     m_Results.New_Error((int)DBG_CODE.ItemSageCodeMissing, 0, 0, Prod.szItemText, 0);
